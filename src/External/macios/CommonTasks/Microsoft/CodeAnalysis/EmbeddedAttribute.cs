@@ -1,0 +1,4 @@
+namespace Microsoft.CodeAnalysis
+{
+    sealed class EmbeddedAttribute : System.Attribute { }
+}

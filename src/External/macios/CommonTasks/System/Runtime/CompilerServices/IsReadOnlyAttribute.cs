@@ -1,0 +1,6 @@
+namespace System.Runtime.CompilerServices
+{
+	sealed class IsReadOnlyAttribute : Attribute
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Xamarin.Messaging.Build.Contracts
+{
+	public enum LogEntryType
+	{
+		Warning,
+		Message,
+		Error
+	}
+}

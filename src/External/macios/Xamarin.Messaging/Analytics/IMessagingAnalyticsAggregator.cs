@@ -1,0 +1,7 @@
+namespace Xamarin.Messaging.Analytics
+{
+	public interface IMessagingAnalyticsAggregator
+	{
+		void Aggregate (string property, object data);
+	}
+}

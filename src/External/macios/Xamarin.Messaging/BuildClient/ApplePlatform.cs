@@ -1,0 +1,10 @@
+namespace Xamarin.Utils {
+	public enum ApplePlatform {
+		None,
+		MacOSX,
+		iOS,
+		WatchOS,
+		TVOS,
+		MacCatalyst,
+	}
+}

@@ -1,0 +1,9 @@
+namespace Xamarin.Messaging.Client
+{
+	public enum ClientDisconnectedReason
+	{
+		RemoteDisconnected,
+		Closed,
+		Error
+	}
+}

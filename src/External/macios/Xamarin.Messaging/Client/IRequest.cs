@@ -1,0 +1,7 @@
+namespace Xamarin.Messaging.Client
+{
+	public interface IRequest<out T>
+	{
+		T Content { get; }
+	}
+}

@@ -1,0 +1,11 @@
+namespace Xamarin.Messaging
+{
+	public enum MessageStatus
+	{
+		Sending,
+		Handling,
+		Handled,
+		Received,
+		Cancelled
+	}
+}

@@ -1,0 +1,9 @@
+namespace Xamarin.Messaging
+{
+	public enum MessagingPlatform
+	{
+		Unknown,
+		Mac,
+		Windows
+	}
+}

@@ -1,0 +1,8 @@
+namespace Xamarin.Messaging.Ssh
+{
+	public enum SshDisconnectReason
+	{
+		Unexpected,
+		Disconnection
+	}
+}
