@@ -5,7 +5,6 @@ using System.Reactive.Disposables;
 using System.Threading.Tasks;
 using System.Security;
 using System.Text.RegularExpressions;
-using Infrastructure;
 using Xamarin.Messaging.Exceptions;
 using Xamarin.Messaging.Ssh.Exceptions;
 

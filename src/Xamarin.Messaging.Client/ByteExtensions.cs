@@ -11,7 +11,7 @@ namespace System
 		public static bool IsSet (this byte @byte, int bit)
 		{
 			if (bit > 7)
-				throw new ArgumentOutOfRangeException ("bit", Resources.ByteExtensions_InvalidBitPosition);
+				throw new ArgumentOutOfRangeException ("bit", Xamarin.Messaging.Properties.Resources.ByteExtensions_InvalidBitPosition);
 			return (@byte & (1 << bit)) != 0;
 		}
 
@@ -19,7 +19,7 @@ namespace System
 		public static byte Set (this byte @byte, int bit)
 		{
 			if (bit > 7)
-				throw new ArgumentOutOfRangeException ("bit", Resources.ByteExtensions_InvalidBitPosition);
+				throw new ArgumentOutOfRangeException ("bit", Xamarin.Messaging.Properties.Resources.ByteExtensions_InvalidBitPosition);
 			return Convert.ToByte (@byte | (1 << bit));
 		}
 
@@ -27,7 +27,7 @@ namespace System
 		public static byte Unset (this byte @byte, int bit)
 		{
 			if (bit > 7)
-				throw new ArgumentOutOfRangeException ("bit", Resources.ByteExtensions_InvalidBitPosition);
+				throw new ArgumentOutOfRangeException ("bit", Xamarin.Messaging.Properties.Resources.ByteExtensions_InvalidBitPosition);
 			return Convert.ToByte (@byte & ~(1 << bit));
 		}
 
@@ -41,7 +41,7 @@ namespace System
 		public static byte Bits (this byte @byte, int index, int count)
 		{
 			if (index < 1 || index > 8)
-				throw new ArgumentOutOfRangeException ("index", Resources.ByteExtensions_InvalidByteIndex);
+				throw new ArgumentOutOfRangeException ("index", Xamarin.Messaging.Properties.Resources.ByteExtensions_InvalidByteIndex);
 			// Get a new byte with the bytes we want to return
 			if (index > 1) 
 				// Clear out first n bits

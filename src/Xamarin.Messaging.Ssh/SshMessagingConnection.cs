@@ -335,7 +335,7 @@ namespace Xamarin.Messaging.Ssh
         /// <param name="e">Event args.</param>
         private async void OnSshClientDisconnected(object sender, SshDisconnectReason e)
         {
-            if (e != SshDisconnectReason.ConnectionLost)
+            if (e != SshDisconnectReason.Unexpected)
                 return;
 
             tracer.UserInfo(Resources.SshMessagingConnection_SessionDisconnected);

@@ -6,7 +6,6 @@ using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.Build.Framework;
-using Xamarin.Messaging.Build.Client.Microsoft.Build.Framework;
 using Xamarin.Messaging.Build.Contracts;
 using Tracer = System.Diagnostics.Tracer;
 using Xamarin.Messaging.Exceptions;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Net.Mqtt;
-using System.Net.Mqtt.Bindings;
 using System.Net.Mqtt.Sdk;
 using System.Reactive.Linq;
 using System.Text;

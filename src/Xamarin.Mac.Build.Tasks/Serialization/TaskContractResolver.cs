@@ -12,7 +12,7 @@ namespace Xamarin.Messaging.Build.Serialization
 {
 	public class TaskContractResolver : DefaultContractResolver
 	{
-		private readonly IList<PropertyInfo> excludeProperties;
+		private readonly IList<PropertyInfo> excludeProperties = new List<PropertyInfo> ();
 
 		public bool IncludeInputProperties { get; set; }
 

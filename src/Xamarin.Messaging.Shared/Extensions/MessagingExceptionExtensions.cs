@@ -1,5 +1,4 @@
 using System.Text;
-using System.Net.Mqtt.Exceptions;
 using Xamarin.Messaging.Properties;
 
 namespace System
@@ -32,6 +31,12 @@ namespace System
 
 			return aggregate;
 		}
+
+		/// <summary>
+		/// Determines whether the exception and its inner exceptions can be serialized.
+		/// </summary>
+		public static bool IsSerializable(this Exception ex) =>
+			ex.GetType().IsSerializable && (ex.InnerException == null || ex.InnerException.IsSerializable());
 
 		/// <summary>
 		/// Returns a full exception message.

@@ -33,6 +33,12 @@ namespace System.Diagnostics
 		}
 
 		/// <summary>
+		/// Determines if the process is Visual Studio.
+		/// </summary>
+		public static bool IsVisualStudio(this Process process) =>
+			string.Equals(process.ProcessName, "devenv", StringComparison.OrdinalIgnoreCase);
+
+		/// <summary>
 		/// Runs the process asynchronously.
 		/// </summary>
 		/// <returns>The async.</returns>
@@ -57,7 +63,7 @@ namespace System.Diagnostics
 		public static IObservable<string> RunAsync(this Process process, ProcessStartInfo startInfo, CancellationToken cancellationToken, Func<string, bool> failureCondition = null, bool dispose = true)
 		{
 			if (process.IsRunning())
-				throw new Exception(Resources.ProcessExtensions_AlreadyRunning);
+				throw new Exception(Xamarin.Messaging.Properties.Resources.ProcessExtensions_AlreadyRunning);
 
 			if (startInfo.UseShellExecute)
 			{

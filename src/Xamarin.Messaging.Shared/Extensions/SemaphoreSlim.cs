@@ -12,7 +12,7 @@ namespace System.Threading
 		/// <param name="semaphore">Semaphore.</param>
 		/// <param name="maxCount">Max count.</param>
 		/// <param name="releaseCount">Release count.</param>
-		public static bool TryRelease(this SemaphoreSlim semaphore, int maxCount, int releaseCount = 1)
+		public static bool TryRelease(this SemaphoreSlim semaphore, int maxCount = 1, int releaseCount = 1)
 		{
 			if (maxCount - semaphore.CurrentCount < releaseCount)
 				return false;

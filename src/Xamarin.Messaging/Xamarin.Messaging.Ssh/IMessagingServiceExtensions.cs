@@ -1,3 +1,4 @@
+using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 

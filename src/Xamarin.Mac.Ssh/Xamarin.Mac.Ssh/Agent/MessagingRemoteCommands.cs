@@ -38,7 +38,7 @@ namespace Xamarin.Messaging.Ssh
                 exeFile: exeFile,
                 port: port,
                 developerMode: developerMode,
-                processExitedTimeout: timeout,
+                timeout: timeout,
                 options: options ?? StartOptions.Default)
                 .ConfigureAwait(false);
 
@@ -95,7 +95,7 @@ namespace Xamarin.Messaging.Ssh
 
         protected override Task<bool> UploadFileAsync(Stream source, string targetPath)
         {
-            return fileManager.UploadFileAsync(source, targetPath, chown: true, overwrite: true, chmod: true);
+            return fileManager.UploadFileAsync(source, targetPath, useCache: false, logProgress: false);
         }
 
         protected override Task UnzipAsync(string file, string targetPath) => commands.UnzipAsync(file, targetPath);

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Xamarin.Messaging.Build.Logging;
 
 namespace Xamarin.Messaging.Build.Client
 {

@@ -1,0 +1,11 @@
+namespace Xamarin.Messaging
+{
+	/// <summary>
+	/// Status of a client.
+	/// </summary>
+	public enum ClientStatus
+	{
+		Connected,
+		Disconnected,
+	}
+}
