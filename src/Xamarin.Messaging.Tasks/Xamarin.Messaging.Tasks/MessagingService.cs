@@ -191,7 +191,7 @@ namespace Xamarin.Messaging.Ssh
         /// <returns>A task.</returns>
         public async Task<ConnectionResult> ConnectAsync(string address, ConnectionSettings settings, CancellationToken cancellationToken)
         {
-            var port = IPEndPointParser.GetPort(address);
+            var port = IPEndPointParser.GetPort(address, 0);
             if (port == 0)
             {
                 port = PortForwarder.GetAvailablePort(settings);
@@ -282,7 +282,7 @@ namespace Xamarin.Messaging.Ssh
 
         public async Task<ConnectionResult> ConnectAsync(string address, string user, Func<SecureString> passwordProvider, ISshInformationProvider sshInformationProvider, ConnectionSettings settings, CancellationToken cancellationToken)
         {
-            var port = IPEndPointParser.GetPort(address);
+            var port = IPEndPointParser.GetPort(address, 0);
             if (port == 0)
             {
                 port = settings.SshPort > 0 ? settings.SshPort : 22;

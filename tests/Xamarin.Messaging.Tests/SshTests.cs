@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reactive.Linq;
+using System.Security;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Messaging.Client;
+using Xamarin.Messaging.Ssh;
+using Xamarin.Messaging.Ssh.Exceptions;
+using Xunit;
+
+namespace Xamarin.Messaging.Tests
+{
+	[Collection (nameof (MacHost))]
+	public class SshTests
+	{
+		readonly MacHost host;
+
+		public SshTests (MacHost host) => this.host = host;
+
+		static string Sha256 (string file) => Convert.ToHexString (SHA256.HashData (File.ReadAllBytes (file))).ToLowerInvariant ();
+
+		[Fact]
+		public async Task ConnectAsync_WithAPassword_ConnectsOverSshAndDisconnects ()
+		{
+			var service = new MessagingService ();
+			var events = new List<string> ();
+			service.Connecting += (s, e) => events.Add ("Connecting:" + e.Port);
+			service.Connected += (s, e) => events.Add ("Connected");
+
+			var result = await service.ConnectAsync (host.Address, host.User, host.Password, host.Settings (), CancellationToken.None);
+
+			Assert.True (result.IsConnected);
+			Assert.True (service.IsConnected);
+			Assert.Matches ("^([0-9A-F]{2}-)+[0-9A-F]{2}$", service.Fingerprint);
+			Assert.Equal ("/home/" + host.User, await service.Ssh.Commands.GetHomeDirectoryAsync ());
+			await service.DisconnectAsync ();
+			Assert.False (service.IsConnected);
+			Assert.Equal (new[] { "Connecting:" + host.Port, "Connected" }, events);
+		}
+
+		[Fact]
+		public async Task ConnectAsync_WithThePemKey_Connects ()
+		{
+			var service = new MessagingService ();
+
+			var result = await service.ConnectAsync (host.Address, host.User, new CustomSshInformationProvider (host.KeyFile), host.Settings (), CancellationToken.None);
+
+			Assert.True (result.IsConnected);
+			Assert.Equal (host.User, (await service.Ssh.Commands.RunCommandAsync ("whoami")).Trim ());
+			await service.DisconnectAsync ();
+		}
+
+		[Fact]
+		public async Task ConnectAsync_WithAWrongPassword_ReturnsTheAuthenticationError ()
+		{
+			var service = new MessagingService ();
+
+			var result = await service.ConnectAsync (host.Address, host.User, "wrong-password", host.Settings (), CancellationToken.None);
+
+			Assert.False (result.IsConnected);
+			Assert.IsType<MessagingAuthenticationException> (result.ErrorInfo.SourceException);
+		}
+
+		[Fact]
+		public async Task ConnectAsync_UsesThePortGivenApartFromTheAddress ()
+		{
+			var service = new MessagingService ();
+
+			var result = await service.ConnectAsync (host.Address, host.User, host.Password, new ConnectionSettings { SshPort = host.Port, ConnectMqtt = false }, CancellationToken.None);
+			var withPort = await new MessagingService ().ConnectAsync ($"{host.Address}:{host.Port}", host.User, host.Password, new ConnectionSettings { SshPort = 1, ConnectMqtt = false }, CancellationToken.None);
+
+			Assert.True (result.IsConnected);
+			Assert.True (withPort.IsConnected);
+			await service.DisconnectAsync ();
+		}
+
+		[Fact]
+		public async Task FileManager_UploadsDownloadsChecksAndDeletes ()
+		{
+			var service = await host.ConnectAsync ();
+			var app = "App" + Guid.NewGuid ().ToString ("N").Substring (0, 6);
+			var local = Directory.CreateTempSubdirectory ().FullName;
+			var source = Path.Combine (local, "source.txt");
+			File.WriteAllText (source, "uploaded content " + app);
+			var home = await service.Ssh.Commands.GetHomeDirectoryAsync ();
+
+			using (var stream = File.OpenRead (source))
+				Assert.True (await service.FileManager.UploadFileAsync (stream, app, "s1", "dir/a.txt"));
+			// The same content again comes from the server's cache.
+			using (var stream = File.OpenRead (source))
+				Assert.True (await service.FileManager.UploadFileAsync (stream, app, "s1", "dir/b.txt"));
+			using (var stream = File.OpenRead (source))
+				Assert.True (await service.FileManager.UploadFileAsync (stream, PlatformPath.GetServerBuildPath (home, app, "s1", "dir/c.txt"), checkIntegrity: true, logProgress: false));
+
+			Assert.True (await service.FileManager.FileExistsAsync (app, "s1", "dir/b.txt"));
+			Assert.Contains (Sha256 (source), await service.Ssh.Commands.RunCommandAsync ($"ls {MessagingContext.GetXmaCachePath (home)}"));
+			Assert.Equal (Sha256 (source), await service.Ssh.GetFileChecksumAsync (app, "s1", "dir/a.txt"));
+			Assert.Equal (3, (await service.Ssh.GetDirectoryChecksumAsync (app, "s1", "dir")).Count (c => c == Sha256 (source)));
+			await service.FileManager.DownloadFileAsync (app, "s1", "dir/a.txt", Path.Combine (local, "a.txt"));
+			await service.FileManager.DownloadDirectoryAsync (PlatformPath.GetServerBuildPath (home, app, "s1", "dir"), Path.Combine (local, "copy"));
+			Assert.Equal (File.ReadAllText (source), File.ReadAllText (Path.Combine (local, "a.txt")));
+			Assert.Equal (new[] { "a.txt", "b.txt", "c.txt" }, Directory.GetFiles (Path.Combine (local, "copy")).Select (Path.GetFileName).Order ());
+			await service.FileManager.DeleteFileAsync (app, "s1", "dir/a.txt");
+			Assert.False (await service.FileManager.FileExistsAsync (app, "s1", "dir/a.txt"));
+			await Assert.ThrowsAsync<FileNotFoundException> (() => service.FileManager.DownloadFileAsync (app, "s1", "dir/a.txt", Path.Combine (local, "gone.txt")));
+			await service.DisconnectAsync ();
+		}
+
+		[Fact]
+		public async Task SshCommands_GenerateAndAuthorizeKeys_ThenConnectWithThem ()
+		{
+			var service = await host.ConnectAsync ();
+			var commands = (SshCommands)service.Ssh.Commands;
+			var dir = Directory.CreateTempSubdirectory ().FullName;
+			string publicKey = Path.Combine (dir, "id_rsa.pub"), privateKey = Path.Combine (dir, "id_rsa");
+
+			await commands.GenerateSshKeysAsync (service.Ssh.Scp, publicKey, privateKey);
+			Assert.False (await commands.HasAuthorizedKeyAsync (publicKey));
+			await commands.AddAuthorizedKeyAsync (publicKey, service.Ssh.Scp);
+			Assert.True (await commands.HasAuthorizedKeyAsync (publicKey));
+
+			var withKey = new MessagingService ();
+			Assert.True ((await withKey.ConnectAsync (host.Address, host.User, new CustomSshInformationProvider (privateKey), host.Settings (), CancellationToken.None)).IsConnected);
+			await withKey.DisconnectAsync ();
+			await commands.RemoveAuthorizedKeyAsync (publicKey, service.Ssh.Scp);
+			Assert.False (await commands.HasAuthorizedKeyAsync (publicKey));
+			await service.DisconnectAsync ();
+		}
+
+		[Fact]
+		public async Task SshFingerprintRetriever_ReadsTheHostKey ()
+		{
+			var service = await host.ConnectAsync ();
+
+			var fingerprint = await new SshFingerprintRetriever ().RetrieveFingerprintAsync (host.Address, IPAddress.Loopback, host.Port);
+
+			Assert.Equal (service.Fingerprint, fingerprint);
+			await service.DisconnectAsync ();
+		}
+
+		[Fact]
+		public async Task RunSudoCommandAsync_RunsAsRootWithThePassword ()
+		{
+			var service = await host.ConnectAsync ();
+
+			var output = await service.Ssh.Commands.RunSudoCommandAsync ("sudo whoami", host.Password.ToSecureString ());
+
+			Assert.Contains ("root", await output.ToList ().Select (lines => string.Join ("\n", lines)).FirstAsync ());
+			await Assert.ThrowsAsync<SshRootAuthenticationException> (() => service.Ssh.Commands.RunSudoCommandAsync ("sudo whoami", "wrong".ToSecureString ()));
+			await service.DisconnectAsync ();
+		}
+	}
+}
