@@ -4,7 +4,7 @@
 # and sudo (prompting "Password:" as a Mac's does), and on its PATH the tools the client runs
 # (shasum, unzip, find, scp, bash), Debian's mono, mosquitto and the launchctl stand-in beside this file.
 # Run as root. Starts once; run again, it prints the same details. Stop it with: kill <pid>.
-# Needs: apt-get install openssh-server mono-runtime mosquitto unzip perl sudo
+# Needs: apt-get install openssh-server mono-runtime mono-devel mosquitto unzip perl sudo
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 port=${XMA_MAC_PORT:-2222}

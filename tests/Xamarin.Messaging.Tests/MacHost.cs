@@ -45,7 +45,9 @@ namespace Xamarin.Messaging.Tests
 		public string Password { get; }
 		public string KeyFile { get; }
 
-		public ConnectionSettings Settings (bool mqtt = false) => new ConnectionSettings { SshPort = Port, ConnectMqtt = mqtt };
+		public static string AgentsPath => Path.Combine (RepositoryPath, "stubs", "bin", "agents");
+
+		public ConnectionSettings Settings (bool mqtt = false) => new ConnectionSettings { SshPort = Port, ConnectMqtt = mqtt, ZipsPath = AgentsPath };
 
 		public async Task<MessagingService> ConnectAsync (bool mqtt = false)
 		{

@@ -18,22 +18,7 @@ namespace Xamarin.Messaging.Tests
 
 		public MessagingTests (Mosquitto broker) => this.broker = broker;
 
-		// As Agent.cs and MessagingService.cs make theirs.
-		async Task<MessagingConnection> ConnectAsync (string clientId, int? port = null, int timeoutSecs = 5)
-		{
-			var configuration = new MqttConfiguration ().AsMessagingDefault ();
-			configuration.Port = port ?? broker.Port;
-			configuration.ConnectionTimeoutSecs = 2;
-			var client = await MqttClient.CreateAsync ("127.0.0.1", configuration);
-			var topicGenerator = new TopicGenerator ();
-			topicGenerator.AddReplacement ("{client}", clientId);
-			topicGenerator.AddReplacement ("{agent}", clientId);
-			var connection = new MessagingConnection (client, new MqttTopicEvaluator (configuration), topicGenerator,
-				SerializationManager.Default, new MqttClientCredentials (clientId),
-				new MessagingConfiguration { DefaultMessagePriority = MessagePriority.Medium, DefaultWaitingTimeoutSecs = timeoutSecs });
-			await connection.ConnectAsync ();
-			return connection;
-		}
+		Task<MessagingConnection> ConnectAsync (string clientId, int? port = null, int timeoutSecs = 5) => broker.ConnectAsync (clientId, port, timeoutSecs);
 
 		static string NewId (string name) => name + Guid.NewGuid ().ToString ("N").Substring (0, 8);
 

@@ -3,7 +3,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.Mqtt;
+using System.Net.Mqtt.Sdk;
 using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Messaging.Client;
+using Xamarin.Messaging.Client.Serialization;
 
 namespace Xamarin.Messaging.Tests
 {
@@ -32,6 +37,23 @@ namespace Xamarin.Messaging.Tests
 		}
 
 		public int Port { get; }
+
+		// As Agent.cs and MessagingService.cs make theirs.
+		public async Task<MessagingConnection> ConnectAsync (string clientId, int? port = null, int timeoutSecs = 5)
+		{
+			var configuration = new MqttConfiguration ().AsMessagingDefault ();
+			configuration.Port = port ?? Port;
+			configuration.ConnectionTimeoutSecs = 2;
+			var client = await MqttClient.CreateAsync ("127.0.0.1", configuration);
+			var topicGenerator = new TopicGenerator ();
+			topicGenerator.AddReplacement ("{client}", clientId);
+			topicGenerator.AddReplacement ("{agent}", clientId);
+			var connection = new MessagingConnection (client, new MqttTopicEvaluator (configuration), topicGenerator,
+				SerializationManager.Default, new MqttClientCredentials (clientId),
+				new MessagingConfiguration { DefaultMessagePriority = MessagePriority.Medium, DefaultWaitingTimeoutSecs = timeoutSecs });
+			await connection.ConnectAsync ();
+			return connection;
+		}
 
 		public static int FreePort ()
 		{

@@ -65,8 +65,7 @@ namespace Xamarin.Messaging.Build.Client
 		public bool IsBuildAgentRunning()
 		{
 			var status = GetBuildAgentStatus();
-			return status == AgentStatus.Unknown
-					|| status == AgentStatus.Starting
+			return status == AgentStatus.Starting
 					|| status == AgentStatus.Running;
 		}
 

@@ -409,7 +409,7 @@ namespace Xamarin.Messaging.Ssh
                 }
 
                 var status = GetAgentStatus(agentInfo);
-                while (status == AgentStatus.Starting || status == AgentStatus.Unknown)
+                while (status == AgentStatus.Starting)
                 {
                     tracer.UserVerbose(Resources.MessagingService_StartAgentWaiting, agentInfo.DisplayName, status.ToString(), AgentStatus.Running.ToString());
                     await Task.Delay(50);

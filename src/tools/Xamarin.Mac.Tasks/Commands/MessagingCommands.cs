@@ -217,7 +217,7 @@ namespace Xamarin.Messaging.Ssh
 			if (string.IsNullOrEmpty (output))
 				return false;
 
-			if (output.Contains ("AgentProcessId:") && int.TryParse (output.Replace ("AgentProcessId:", string.Empty).Trim (), out var pid))
+			if (output.Contains ("AgentProcessId:") && int.TryParse (new string (output.Substring (output.IndexOf ("AgentProcessId:") + "AgentProcessId:".Length).TakeWhile (char.IsDigit).ToArray ()), out var pid))
 				processCollector.CollectAgentProcess (pid);
 
 			if (output.Contains (MessagingContext.GetProcessFailedMessage (sessionId)))
