@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Mqtt;
-using System.Net.Mqtt.Sdk;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xamarin.Messaging.Client;
-using Xamarin.Messaging.Client.Serialization;
 using Xamarin.Messaging.Exceptions;
 using Xunit;
 
