@@ -39,13 +39,6 @@ namespace Xamarin.Messaging.Tests
 			return (process, output);
 		}
 
-		static async Task WaitForAsync (Func<bool> condition, int seconds = 30)
-		{
-			for (var i = 0; i < seconds * 10 && !condition (); i++)
-				await Task.Delay (100);
-			Assert.True (condition ());
-		}
-
 		[Fact]
 		public async Task AgentProgram_RunsAnswersAndStopsOnStopAgentMessage ()
 		{
@@ -53,7 +46,7 @@ namespace Xamarin.Messaging.Tests
 			await new MessageHandlerManager (broker.Client).RegisterHandlerAsync (new PingHandler ());
 			var (agent, output) = StartBuildAgent ("s1");
 			try {
-				await WaitForAsync (() => output.Contains ("XMA-Initialized-s1"));
+				await Mosquitto.WaitForAsync (() => output.Contains ("XMA-Initialized-s1"));
 				Assert.Contains ($"AgentProcessId:{agent.Id}", output);
 
 				var id = BuildAgentInfo.Instance.ClientId;
@@ -80,7 +73,7 @@ namespace Xamarin.Messaging.Tests
 			await handlers.RegisterHandlerAsync (new PingHandler ());
 			var (agent, output) = StartBuildAgent ("s2");
 			try {
-				await WaitForAsync (() => output.Contains ("XMA-Initialized-s2"));
+				await Mosquitto.WaitForAsync (() => output.Contains ("XMA-Initialized-s2"));
 				await Task.Delay (6000);
 				Assert.False (agent.HasExited);
 
@@ -140,7 +133,7 @@ namespace Xamarin.Messaging.Tests
 			var pid = service.AgentProcesses.Last ();
 			Assert.Contains ("Build.exe", await service.Ssh.Commands.RunCommandAsync ($"ps -o args= -p {pid}"));
 			await service.StopAgentAsync (BuildAgentInfo.Instance);
-			await WaitForAsync (() => !service.Ssh.Commands.TryRunCommandAsync ($"kill -0 {pid}").Result, 15);
+			await Mosquitto.WaitForAsync (() => !service.Ssh.Commands.TryRunCommandAsync ($"kill -0 {pid}").Result, 15);
 			await service.DisconnectAsync ();
 		}
 

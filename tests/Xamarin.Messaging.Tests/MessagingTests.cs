@@ -129,7 +129,7 @@ namespace Xamarin.Messaging.Tests
 			await closing.DisconnectAsync ();
 			relay.Cut ();
 
-			await WaitForAsync (() => wills.Any ());
+			await Mosquitto.WaitForAsync (() => wills.Any (), 5);
 			await Task.Delay (500);
 			Assert.Equal ($"Process '{dyingId}' died unexpectedly", Assert.Single (wills));
 		}
@@ -140,12 +140,6 @@ namespace Xamarin.Messaging.Tests
 			var error = await Assert.ThrowsAsync<MessagingException> (() => ConnectAsync (NewId ("Main"), Mosquitto.FreePort ()));
 
 			Assert.IsType<MqttClientException> (error.InnerException);
-		}
-
-		static async Task WaitForAsync (Func<bool> condition)
-		{
-			for (var i = 0; i < 100 && !condition (); i++)
-				await Task.Delay (50);
 		}
 
 		/// <summary>

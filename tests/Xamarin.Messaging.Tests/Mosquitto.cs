@@ -64,6 +64,16 @@ namespace Xamarin.Messaging.Tests
 			return port;
 		}
 
+		/// <summary>
+		/// Waits for what another client or process does, failing when it has not happened in time.
+		/// </summary>
+		public static async Task WaitForAsync (Func<bool> condition, int seconds = 30)
+		{
+			for (var i = 0; i < seconds * 10 && !condition (); i++)
+				await Task.Delay (100);
+			Xunit.Assert.True (condition ());
+		}
+
 		public void Dispose ()
 		{
 			process.Kill ();
