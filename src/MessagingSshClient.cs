@@ -3,6 +3,7 @@ using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Threading;
 
 using Renci.SshNet;
 
@@ -48,7 +49,7 @@ namespace Xamarin.Messaging.Ssh
 
 		void ObserveDisconnection ()
 		{
-			disconnectSubscription = Observable.Interval (TimeSpan.FromMilliseconds (connectionCheckIntervalMillisecs), NewThreadScheduler.Default)
+			disconnectSubscription = Observable.Interval (TimeSpan.FromMilliseconds (connectionCheckIntervalMillisecs), new NewThreadScheduler (start => new Thread (start) { IsBackground = true }))
 				.Subscribe (_ => {
 					try {
 						if (IsConnected) {

@@ -43,21 +43,31 @@ namespace Xamarin.Messaging.Tests
 
 		void Disconnect () => Assert.True (new SayGoodbye { BuildEngine = engine, SessionId = sessionId, SignatureFile = Path.Combine ("obj", sessionId, "signature") }.Execute ());
 
+		// The example built through MSBuild as the README builds it; a build that has not ended in 3 minutes is ended and fails the test.
+		static (int exitCode, string output) BuildExample (string properties = "")
+		{
+			var info = new ProcessStartInfo ("dotnet", "msbuild Example.proj -nodeReuse:false -v:d " + properties) {
+				WorkingDirectory = Path.Combine (MacHost.RepositoryPath, "examples"),
+				RedirectStandardOutput = true,
+			};
+			info.Environment["MSBUILDSINGLELOADCONTEXT"] = "1";
+			using var msbuild = Process.Start (info);
+			var output = msbuild.StandardOutput.ReadToEndAsync ();
+			var ended = msbuild.WaitForExit (180000);
+			if (!ended)
+				msbuild.Kill (true);
+			Assert.True (ended, "The build did not end.");
+			return (msbuild.ExitCode, output.Result);
+		}
+
 		[Fact]
 		public void ExampleBuild_RunsTheTasksThroughMSBuild ()
 		{
 			string Build ()
 			{
-				var info = new ProcessStartInfo ("dotnet", "msbuild Example.proj -nodeReuse:false -v:d") {
-					WorkingDirectory = Path.Combine (MacHost.RepositoryPath, "examples"),
-					RedirectStandardOutput = true,
-				};
-				info.Environment["MSBUILDSINGLELOADCONTEXT"] = "1";
-				using var msbuild = Process.Start (info);
-				var output = msbuild.StandardOutput.ReadToEndAsync ();
-				Assert.True (msbuild.WaitForExit (180000));
-				Assert.True (msbuild.ExitCode == 0, output.Result);
-				return output.Result;
+				var (exitCode, output) = BuildExample ();
+				Assert.True (exitCode == 0, output);
+				return output;
 			}
 
 			Build ();
@@ -67,6 +77,15 @@ namespace Xamarin.Messaging.Tests
 			Assert.Contains ("TaskRunner: copying files: 1.", second);
 			Assert.Contains ("Counted on the build host: files/three.txt: 3 lines; files/two.txt: 2 lines; obj/stamp.txt: 1 lines", second);
 			Assert.Contains ("Report brought back from the build host: files/three.txt: 3 lines", second);
+		}
+
+		[Fact]
+		public void ExampleBuild_EndsWithSayHellosErrorWhenItCannotSignIn ()
+		{
+			var (exitCode, output) = BuildExample ("-p:ServerPassword=wrong");
+
+			Assert.NotEqual (0, exitCode);
+			Assert.Contains ("error : SayHello: errors unable to connect: 127.0.0.1, xmabuild.", output);
 		}
 
 		[Fact]
