@@ -1,7 +1,8 @@
 // Stand-in for the Mac-side Broker agent, which is not in this tree: an Agent named "Broker" (so its
 // client id is BrokerInfo.Instance.ClientId), started by AgentConsoleRunner from its command line.
 // Before it runs it starts mosquitto on 127.0.0.1 at its -port, and stops it when it stops, which it
-// does once the main clients that registered stop answering pings.
+// does once the main clients that registered stop answering pings. When a registered agent stops
+// answering, it forgets it and tells the clients (a ClientStatusMessage, Disconnected).
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -37,6 +38,7 @@ namespace Xamarin.Messaging.Broker
 	{
 		readonly ConcurrentDictionary<string, AgentInfo> agents = new ConcurrentDictionary<string, AgentInfo> ();
 		readonly ConcurrentDictionary<string, ClientMonitor> mainClients = new ConcurrentDictionary<string, ClientMonitor> ();
+		readonly ConcurrentDictionary<string, ClientMonitor> agentMonitors = new ConcurrentDictionary<string, ClientMonitor> ();
 		Process mosquitto;
 
 		public BrokerAgent (string version, string versionInfo)
@@ -76,20 +78,36 @@ namespace Xamarin.Messaging.Broker
 
 		protected override async Task RegisterCustomHandlersAsync (MessageHandlerManager manager)
 		{
-			await TryRegisterHandlerAsync (new DefaultHandler<RegisterAgentMessage> (m => agents[m.Agent.ClientId] = m.Agent)).ConfigureAwait (false);
+			await TryRegisterHandlerAsync (new DefaultHandler<RegisterAgentMessage> (OnAgentAsync)).ConfigureAwait (false);
 			await TryRegisterHandlerAsync (new DefaultHandler<RegisterMainClient> (OnMainClientAsync)).ConfigureAwait (false);
 			await TryRegisterHandlerAsync (new ActiveAgentsHandler (this)).ConfigureAwait (false);
 		}
 
-		async Task OnMainClientAsync (RegisterMainClient message)
+		Task OnMainClientAsync (RegisterMainClient message) =>
+			MonitorAsync (mainClients, message.ClientId, () => mainClients.IsEmpty ? StopAsync () : Task.CompletedTask);
+
+		Task OnAgentAsync (RegisterAgentMessage message)
 		{
-			var monitor = new ClientMonitor (message.ClientId, Client);
-			if (!mainClients.TryAdd (message.ClientId, monitor))
+			var id = message.Agent.ClientId;
+			agents[id] = message.Agent;
+			return MonitorAsync (agentMonitors, id, () => {
+				agents.TryRemove (id, out _);
+				return Client.SendAsync (new ClientStatusMessage { ClientId = id, Status = ClientStatus.Disconnected });
+			});
+		}
+
+		// Pings the client until it stops answering, then forgets it and calls left.
+		async Task MonitorAsync (ConcurrentDictionary<string, ClientMonitor> monitors, string clientId, Func<Task> left)
+		{
+			var monitor = new ClientMonitor (clientId, Client);
+			if (!monitors.TryAdd (clientId, monitor))
 				return;
 
 			monitor.ClientNotResponsive += async (sender, e) => {
-				if (mainClients.TryRemove (message.ClientId, out _) && mainClients.IsEmpty)
-					await StopAsync ().ConfigureAwait (false);
+				if (monitors.TryRemove (clientId, out _)) {
+					monitor.Dispose ();
+					await left ().ConfigureAwait (false);
+				}
 			};
 			await monitor.StartAsync ().ConfigureAwait (false);
 		}

@@ -134,6 +134,14 @@ namespace Xamarin.Messaging.Tests
 			Assert.Contains ("Build.exe", await service.Ssh.Commands.RunCommandAsync ($"ps -o args= -p {pid}"));
 			await service.StopAgentAsync (BuildAgentInfo.Instance);
 			await Mosquitto.WaitForAsync (() => !service.Ssh.Commands.TryRunCommandAsync ($"kill -0 {pid}").Result, 15);
+
+			// The broker tells that the agent has left, so a second start starts it again.
+			await Mosquitto.WaitForAsync (() => service.GetAgentStatus (BuildAgentInfo.Instance) == AgentStatus.Disconnected, 60);
+			(await service.StartAgentAsync (BuildAgentInfo.Instance)).ErrorInfo?.Throw ();
+			Assert.NotEqual (pid, service.AgentProcesses.Last ());
+			var id = BuildAgentInfo.Instance.ClientId;
+			Assert.Equal (id, (await service.MessagingClient.PostAsync<PingMessage, AckMessage> (new PingMessage { ClientId = id })).ClientId);
+			await service.StopAgentAsync (BuildAgentInfo.Instance);
 			await service.DisconnectAsync ();
 		}
 
