@@ -95,16 +95,18 @@ namespace Xamarin.Messaging.Tests
 			using (var stream = File.OpenRead (source))
 				Assert.True (await service.FileManager.UploadFileAsync (stream, app, "s1", "dir/b.txt"));
 			using (var stream = File.OpenRead (source))
-				Assert.True (await service.FileManager.UploadFileAsync (stream, PlatformPath.GetServerBuildPath (home, app, "s1", "dir/c.txt"), checkIntegrity: true, logProgress: false));
+				Assert.True (await service.FileManager.UploadFileAsync (stream, PlatformPath.GetServerBuildPath (home, app, "s1", "dir/sub/c.txt"), checkIntegrity: true, logProgress: false));
 
 			Assert.True (await service.FileManager.FileExistsAsync (app, "s1", "dir/b.txt"));
 			Assert.Contains (Sha256 (source), await service.Ssh.Commands.RunCommandAsync ($"ls {MessagingContext.GetXmaCachePath (home)}"));
 			Assert.Equal (Sha256 (source), await service.Ssh.GetFileChecksumAsync (app, "s1", "dir/a.txt"));
 			Assert.Equal (3, (await service.Ssh.GetDirectoryChecksumAsync (app, "s1", "dir")).Count (c => c == Sha256 (source)));
 			await service.FileManager.DownloadFileAsync (app, "s1", "dir/a.txt", Path.Combine (local, "a.txt"));
-			await service.FileManager.DownloadDirectoryAsync (PlatformPath.GetServerBuildPath (home, app, "s1", "dir"), Path.Combine (local, "copy"));
+			var copy = Path.Combine (local, "copy");
+			await service.FileManager.DownloadDirectoryAsync (PlatformPath.GetServerBuildPath (home, app, "s1", "dir"), copy);
 			Assert.Equal (File.ReadAllText (source), File.ReadAllText (Path.Combine (local, "a.txt")));
-			Assert.Equal (new[] { "a.txt", "b.txt", "c.txt" }, Directory.GetFiles (Path.Combine (local, "copy")).Select (Path.GetFileName).Order ());
+			// The remote tree, once, in the same layout.
+			Assert.Equal (new[] { "a.txt", "b.txt", "sub/c.txt" }, Directory.GetFiles (copy, "*", SearchOption.AllDirectories).Select (file => Path.GetRelativePath (copy, file)).Order ());
 			await service.FileManager.DeleteFileAsync (app, "s1", "dir/a.txt");
 			Assert.False (await service.FileManager.FileExistsAsync (app, "s1", "dir/a.txt"));
 			await Assert.ThrowsAsync<FileNotFoundException> (() => service.FileManager.DownloadFileAsync (app, "s1", "dir/a.txt", Path.Combine (local, "gone.txt")));

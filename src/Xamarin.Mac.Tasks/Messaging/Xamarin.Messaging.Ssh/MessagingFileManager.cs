@@ -108,7 +108,7 @@ namespace Xamarin.Messaging.Ssh
 			if (!directoryInfo.Exists)
 				directoryInfo.Create ();
 			
-			var serverPathFiles = await this.commands.EnumerateFilesAsync (serverPath).ConfigureAwait (false);
+			var serverPathFiles = await this.commands.EnumerateFilesAsync (serverPath, recursive: false).ConfigureAwait (false);
 
 			foreach (var serverPathFile in serverPathFiles) {
 				var file = PlatformPath.GetFileNameForUnix (serverPathFile);
