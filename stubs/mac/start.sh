@@ -32,8 +32,9 @@ chmod 600 "$state/id_rsa"
 printf 'Defaults:%s passprompt="Password:", !lecture\n%s ALL=(ALL) ALL\n' "$user" "$user" > "/etc/sudoers.d/xma-mac"
 chmod 440 /etc/sudoers.d/xma-mac
 
-# Tools on the user's PATH that Debian keeps elsewhere or lacks.
-ln -sf "$here/launchctl" /usr/local/bin/launchctl
+# Tools on the user's PATH that Debian keeps elsewhere or lacks; launchctl is copied, as the user may
+# not reach this checkout.
+install -m 755 "$here/launchctl" /usr/local/bin/launchctl
 ln -sf /usr/sbin/mosquitto /usr/local/bin/mosquitto
 
 [ -f "$state/ssh_host_ed25519_key" ] || ssh-keygen -q -t ed25519 -N '' -f "$state/ssh_host_ed25519_key"
