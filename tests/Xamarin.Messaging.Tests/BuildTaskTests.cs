@@ -85,7 +85,7 @@ namespace Xamarin.Messaging.Tests
 			var (exitCode, output) = BuildExample ("-p:ServerPassword=wrong");
 
 			Assert.NotEqual (0, exitCode);
-			Assert.Contains ("error : SayHello: errors unable to connect: 127.0.0.1, xmabuild.", output);
+			Assert.Contains ("error : Unable to connect to the Mac build host '127.0.0.1' as user 'xmabuild'.", output);
 		}
 
 		[Fact]
