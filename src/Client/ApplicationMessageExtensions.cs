@@ -195,7 +195,8 @@ namespace Xamarin.Messaging.Client
                     {
                         if (m.IsError())
                         {
-                            var error = m.GetError(serializer);
+                            var error = m.GetError(serializer) ?? new Exceptions.MessagingException(
+                                string.Format(Properties.Resources.ApplicationMessageExtensions_ExceptionSerializerError, m.Topic));
                             var capturedException = ExceptionDispatchInfo.Capture(error);
                             capturedException.Throw();
                         }

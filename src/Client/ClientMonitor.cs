@@ -49,7 +49,14 @@ namespace Xamarin.Messaging.Client
                             ClientNotResponsive?.Invoke(this, EventArgs.Empty);
                         }
 
-                        completionTimer?.Start();
+                        try
+                        {
+                            completionTimer?.Start();
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                            // Disposed meanwhile: the monitor has stopped.
+                        }
                     }
                 };
                 completionTimer.Start();

@@ -74,6 +74,11 @@ namespace Xamarin.Messaging.Client
             InnerListener.TraceTransfer(eventCache, source, id, message, relatedActivityId);
         }
 
+        public override void Flush()
+        {
+            InnerListener.Flush();
+        }
+
         public override void Write(string message)
         {
             InnerListener.Write(message);

@@ -431,12 +431,13 @@ namespace Xamarin.Messaging.Client
 
             var senderId = Id;
             var requestMessage = request as Request<TRequest>;
+            object response = null;
 
             try
             {
                 var correlationId = requestMessage.CorrelationId;
 
-                object response = await replyFunctionAsync().ConfigureAwait(false);
+                response = await replyFunctionAsync().ConfigureAwait(false);
 
                 var replyTopic = response is Exception
                     ? topicGenerator.GetErrorTopic(requestMessage.Topic, requestMessage.SenderId)
@@ -460,6 +461,10 @@ namespace Xamarin.Messaging.Client
             {
                 var error = string.Format(Resources.MessagingClient_ReplyError, senderId, requestMessage.Topic);
                 tracer.Error(ex, error);
+                // An error that could not be sent is not answered with another one.
+                if (response is Exception)
+                    throw new MessagingException(error, ex);
+
                 var messagingException = new MessagingRemoteException(error, ex);
                 await ThrowAsync(request, messagingException).ConfigureAwait(false);
             }

@@ -37,7 +37,7 @@ namespace Xamarin.Messaging.Client
 
         protected override bool TryExecuteTaskInline(Task task, bool taskWasPreviouslyQueued)
         {
-            if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
+            if (Thread.CurrentThread == thread)
                 return TryExecuteTask(task);
 
             return false;

@@ -25,7 +25,7 @@ namespace Xamarin.Messaging.Client
 				Disposable.Create(async () => {
 					try {
 						await subscriber.UnsubscribeAsync(topic).ConfigureAwait(false);
-					} catch (MessagingException ex) {
+					} catch (Exception ex) {
 						tracer.Verbose(ex.Message);
 					}
 				}));

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Messaging.Client;
@@ -29,10 +30,10 @@ namespace Xamarin.Messaging.Tests
 		Task<MessagingConnection> ConnectAsync (string clientId) => mosquitto.ConnectAsync (clientId, timeoutSecs: 10);
 
 		// The Build agent program as launchctl starts it on the host, here against the tests' mosquitto.
-		(Process process, List<string> output) StartBuildAgent (string sessionId)
+		(Process process, List<string> output) StartBuildAgent (string sessionId, string arguments = "")
 		{
 			var exe = Path.Combine (MacHost.RepositoryPath, "stubs", "Build", "bin", "Debug", "net48", "Build.exe");
-			var process = Process.Start (new ProcessStartInfo ("mono", $"--debug {exe} -port={mosquitto.Port} -sessionId={sessionId} -version={MessagingContext.GetVersion ()}") { RedirectStandardOutput = true });
+			var process = Process.Start (new ProcessStartInfo ("mono", $"--debug {exe} -port={mosquitto.Port} -sessionId={sessionId} -version={MessagingContext.GetVersion ()} {arguments}") { RedirectStandardOutput = true });
 			var output = new List<string> ();
 			process.OutputDataReceived += (s, e) => { lock (output) if (e.Data != null) output.Add (e.Data); };
 			process.BeginOutputReadLine ();
@@ -71,9 +72,12 @@ namespace Xamarin.Messaging.Tests
 			var broker = await ConnectAsync (BrokerInfo.Instance.ClientId);
 			var handlers = new MessageHandlerManager (broker.Client);
 			await handlers.RegisterHandlerAsync (new PingHandler ());
-			var (agent, output) = StartBuildAgent ("s2");
+			var logs = Directory.CreateTempSubdirectory ().FullName;
+			var (agent, output) = StartBuildAgent ("s2", $"-logsPath={logs}");
 			try {
 				await Mosquitto.WaitForAsync (() => output.Contains ("XMA-Initialized-s2"));
+				// The log goes where the command line says.
+				Assert.Single (Directory.GetFiles (Path.Combine (logs, "Xamarin.Messaging-" + MessagingContext.GetVersion ()), $"*.{agent.Id}.Build.log"));
 				await Task.Delay (6000);
 				Assert.False (agent.HasExited);
 
@@ -189,6 +193,15 @@ namespace Xamarin.Messaging.Tests
 			}
 
 			public bool Check (string output) => CheckProcessInitialization (output, "Build.exe", "s1");
+		}
+
+		[Fact]
+		public async Task RunAsync_KeepsWhatTheProcessSaidBeforeItWasSubscribedTo ()
+		{
+			var output = new Process ().RunAsync (new ProcessStartInfo ("echo", "started") { RedirectStandardOutput = true });
+			await Task.Delay (1000);
+
+			Assert.Contains ("started", await output.ToList ().Timeout (TimeSpan.FromSeconds (10)));
 		}
 
 		[Fact]

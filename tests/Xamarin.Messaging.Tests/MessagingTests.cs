@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Mqtt;
+using System.Net.Mqtt.Sdk;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Messaging.Client;
+using Xamarin.Messaging.Client.Serialization;
 using Xamarin.Messaging.Exceptions;
 using Xunit;
 
@@ -19,6 +23,20 @@ namespace Xamarin.Messaging.Tests
 		Task<MessagingConnection> ConnectAsync (string clientId, int? port = null, int timeoutSecs = 5) => broker.ConnectAsync (clientId, port, timeoutSecs);
 
 		static string NewId (string name) => name + Guid.NewGuid ().ToString ("N").Substring (0, 8);
+
+		// Ahead of VersionHandler in the assembly, two handlers that can't be registered: one without
+		// a generic base class, and one whose message has no topic.
+		class DirectHandler : IRequestHandler<TestMessage>
+		{
+			public Type MessageType => typeof (TestMessage);
+			public Type ResultType => null;
+			public Task HandleAsync (TestMessage contract) => Task.CompletedTask;
+		}
+
+		class TopiclessHandler : RequestHandler<Version>
+		{
+			protected override Task ExecuteAsync (Version message) => Task.CompletedTask;
+		}
 
 		class VersionHandler : RequestHandler<GetAgentVersionMessage, AgentVersionResult>
 		{
@@ -53,6 +71,19 @@ namespace Xamarin.Messaging.Tests
 		}
 
 		[Fact]
+		public async Task RegisterHandlersAsync_RegistersEveryHandlerOfTheAssemblyThatItCan ()
+		{
+			var agentId = NewId ("Agent");
+			using var agent = await ConnectAsync (agentId);
+			using var main = await ConnectAsync (NewId ("Main"));
+
+			Assert.False (await new MessageHandlerManager (agent.Client).RegisterHandlersAsync (typeof (MessagingTests).Assembly));
+
+			var version = await main.Client.PostAsync<GetAgentVersionMessage, AgentVersionResult> (new GetAgentVersionMessage { ClientId = agentId });
+			Assert.Equal ("v-" + agentId, version.Version);
+		}
+
+		[Fact]
 		public async Task ConcurrentPosts_EachGetItsOwnResponse ()
 		{
 			var agentId = NewId ("Agent");
@@ -81,6 +112,53 @@ namespace Xamarin.Messaging.Tests
 
 			Assert.Contains ("the handler failed", error.ToString ());
 			Assert.DoesNotContain (typeof (TimeoutException).Name, error.ToString ());
+		}
+
+		[Fact]
+		public async Task AReplyThatCantBePublished_EndsWithItsError ()
+		{
+			var agentId = NewId ("Agent");
+			using var agent = await ConnectAsync (agentId);
+			using var main = await ConnectAsync (NewId ("Main"), timeoutSecs: 1);
+			var topics = new TopicGenerator ();
+			topics.AddReplacement ("{client}", agentId);
+			var publisher = new FailingPublisher (agent.MqttClient);
+			var client = new MessagingClient (publisher, new MqttTopicEvaluator (new MqttConfiguration ()), topics, SerializationManager.Default, new MessagingConfiguration ());
+			await new MessageHandlerManager (client).RegisterHandlerAsync (new VersionHandler ());
+
+			await Assert.ThrowsAsync<MessagingException> (() => main.Client.PostAsync<GetAgentVersionMessage, AgentVersionResult> (new GetAgentVersionMessage { ClientId = "c1" }, "xma/version/" + agentId));
+			await Task.Delay (1000);
+
+			// The reply, then its error; nothing more.
+			Assert.Equal (2, publisher.Publishes);
+		}
+
+		/// <summary>
+		/// A client that stays connected while publishing keeps failing.
+		/// </summary>
+		sealed class FailingPublisher : IMqttClient
+		{
+			readonly IMqttClient inner;
+
+			public FailingPublisher (IMqttClient inner) => this.inner = inner;
+
+			public int Publishes;
+
+			public event EventHandler<MqttEndpointDisconnected> Disconnected { add { } remove { } }
+			public string Id => inner.Id;
+			public bool IsConnected => inner.IsConnected;
+			public IObservable<MqttApplicationMessage> MessageStream => inner.MessageStream;
+			public Task ConnectAsync (MqttClientCredentials credentials, MqttLastWill will = null, bool cleanSession = false) => inner.ConnectAsync (credentials, will, cleanSession);
+			public Task SubscribeAsync (string topicFilter, MqttQualityOfService qos) => inner.SubscribeAsync (topicFilter, qos);
+			public Task UnsubscribeAsync (params string[] topics) => inner.UnsubscribeAsync (topics);
+			public Task DisconnectAsync () => inner.DisconnectAsync ();
+			public void Dispose () { }
+
+			public Task PublishAsync (MqttApplicationMessage message, MqttQualityOfService qos, bool retain = false)
+			{
+				Interlocked.Increment (ref Publishes);
+				throw new IOException ("publishing failed");
+			}
 		}
 
 		[Fact]

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Xamarin.Messaging.Client;
 using Xamarin.Messaging.Client.Serialization;
 using Xamarin.Messaging.Exceptions;
@@ -58,6 +61,12 @@ namespace Xamarin.Messaging.Tests
 			Assert.Equal ("text", serializer.Deserialize<string> (serializer.Serialize ("text")));
 			builder.BuildTopic (null);
 			Assert.Throws<MessagingException> (() => builder.GetMessage ());
+			// A payload that holds no exception is refused before any of it is made.
+			var payload = new MemoryStream ();
+#pragma warning disable SYSLIB0011
+			new BinaryFormatter ().Serialize (payload, new Version (1, 2));
+#pragma warning restore SYSLIB0011
+			Assert.Throws<SerializationException> (() => serializer.Deserialize<Exception> (payload.ToArray ()));
 		}
 	}
 }

@@ -27,7 +27,8 @@ namespace Xamarin.Messaging.Client
                 arguments.DateTime,
                 arguments.DeveloperMode,
                 arguments.SessionId,
-                arguments.Culture)
+                arguments.Culture,
+                arguments.LogsPath)
         {
         }
 

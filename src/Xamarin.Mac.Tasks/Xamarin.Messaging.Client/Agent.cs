@@ -170,9 +170,10 @@ namespace Xamarin.Messaging.Client
 			await SendLogFileMessagesAsync().ConfigureAwait(false); // Send log files
 			await Client!.SendAsync(new RegisterAgentMessage { Agent = agentInfo }).ConfigureAwait(false);
 
-			await HandleInitializationErrorsAsync(initializationErrors).ConfigureAwait(false);
-
+			// Running, so that StopAsync releases all of the above even if initialization failed.
 			IsRunning = true;
+
+			await HandleInitializationErrorsAsync(initializationErrors).ConfigureAwait(false);
 		}
 
 		private void OnConnectionDisconnected(object sender, ClientDisconnectedEventArgs e)

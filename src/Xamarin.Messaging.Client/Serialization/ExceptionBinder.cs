@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Runtime.Serialization;
+using Xamarin.Messaging.Client.Properties;
 using Xamarin.Messaging.Exceptions;
 
 namespace Xamarin.Messaging.Client.Serialization
@@ -14,14 +15,20 @@ namespace Xamarin.Messaging.Client.Serialization
                 try
                 {
                     var assembly = Assembly.Load(assemblyName);
-                    return assembly.GetType(typeName, true);
+                    var type = assembly.GetType(typeName, true);
+                    if (typeof(Exception).IsAssignableFrom(type))
+                        return type;
                 }
                 catch (Exception)
                 {
                     return typeof(MessagingException);
                 }
             }
-            return null;
+            // The dictionary that holds an exception's Data
+            if (typeName.StartsWith("System.Collections.ListDictionaryInternal"))
+                return typeof(Exception).Assembly.GetType(typeName, true);
+
+            throw new SerializationException(string.Format(Resources.ExceptionSerializer_InvalidType, typeName));
         }
     }
 }

@@ -69,7 +69,11 @@ namespace Xamarin.Messaging.Client
             {
                 var genericType = GetGenericType(type);
 
-                if (genericType == null) return false;
+                if (genericType == null)
+                {
+                    result = false;
+                    continue;
+                }
 
                 var types2 = genericType.GetGenericArguments();
 
@@ -84,7 +88,7 @@ namespace Xamarin.Messaging.Client
 
                 var handler = CreateHandler(type);
 
-                result = result && (bool)await ((Task<bool>)methodInfo.Invoke(this, new[] { handler }))
+                result &= (bool)await ((Task<bool>)methodInfo.Invoke(this, new[] { handler }))
                                             .ConfigureAwait(continueOnCapturedContext: false);
             }
 
@@ -214,13 +218,15 @@ namespace Xamarin.Messaging.Client
                 }
             }
 
+            IDisposable messageHandlerSubscription = null;
+
             try
             {
                 var messageReceiver = await Client.Receiver
                                                   .GetMessageReceiverAsync<TMessage>()
                                                   .ConfigureAwait(continueOnCapturedContext: false);
 
-                var messageHandlerSubscription = messageReceiver.Stream
+                messageHandlerSubscription = messageReceiver.Stream
                                                                 .SubscribeAsync(handlerAsync, ex =>
                                                                 {
                                                                     tracer.Error(ex, Resources.MessageHandlerManager_MessageHandlerError, typeof(TMessage));
@@ -244,6 +250,7 @@ namespace Xamarin.Messaging.Client
             }
             catch (Exception ex)
             {
+                messageHandlerSubscription?.Dispose();
                 tracer.Error(ex, Resources.MessageHandlerManager_Register_Error, typeof(TMessage));
                 return false;
             }

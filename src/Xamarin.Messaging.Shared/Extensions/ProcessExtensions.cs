@@ -86,7 +86,9 @@ namespace System.Diagnostics
 			});
 			cancellationToken.ThrowIfCancellationRequested();
 
-			var observable = GetProcessObservable(process, cancellation, failureCondition, dispose);
+			// Listens from before the start, and keeps what comes for those who subscribe later.
+			var observable = GetProcessObservable(process, cancellation, failureCondition, dispose).Replay();
+			observable.Connect();
 			process.Start();
 
 			if (startInfo.RedirectStandardOutput)

@@ -14,12 +14,15 @@ namespace System.Threading
 		/// <param name="releaseCount">Release count.</param>
 		public static bool TryRelease(this SemaphoreSlim semaphore, int maxCount = 1, int releaseCount = 1)
 		{
-			if (maxCount - semaphore.CurrentCount < releaseCount)
-				return false;
+			lock (semaphore)
+			{
+				if (maxCount - semaphore.CurrentCount < releaseCount)
+					return false;
 
-			semaphore.Release(releaseCount);
+				semaphore.Release(releaseCount);
 
-			return true;
+				return true;
+			}
 		}
 	}
 }

@@ -23,12 +23,12 @@ namespace Xamarin.Messaging.Diagnostics
 
 		public static void SystemError (this ITracer tracer, Exception exception, object message)
 		{
-			tracer.Error (MessagePrefix + message);
+			tracer.Error (exception, MessagePrefix + message);
 		}
 
 		public static void SystemError(this ITracer tracer, Exception exception, string format, params object[] args)
 		{
-			tracer.Error(MessagePrefix + format,args);
+			tracer.Error(exception, MessagePrefix + format,args);
 		}
 
 		public static void SystemWarn (this ITracer tracer, object message)
@@ -43,12 +43,12 @@ namespace Xamarin.Messaging.Diagnostics
 
 		public static void SystemWarn (this ITracer tracer, Exception exception, object message)
 		{
-			tracer.Warn (MessagePrefix + message);
+			tracer.Warn (exception, MessagePrefix + message);
 		}
 
 		public static void SystemWarn(this ITracer tracer, Exception exception, string format, params object[] args)
 		{
-			tracer.Warn(MessagePrefix + format, args);
+			tracer.Warn(exception, MessagePrefix + format, args);
 		}
 
 		public static void SystemInfo (this ITracer tracer, object message)
@@ -64,12 +64,12 @@ namespace Xamarin.Messaging.Diagnostics
 
 		public static void SystemInfo (this ITracer tracer, Exception exception, object message)
 		{
-			tracer.Info (MessagePrefix + message);
+			tracer.Info (exception, MessagePrefix + message);
 		}
 
 		public static void SystemInfo(this ITracer tracer, Exception exception, string format, params object[] args)
 		{
-			tracer.Info(MessagePrefix + format, args);
+			tracer.Info(exception, MessagePrefix + format, args);
 		}
 
 		public static IDisposable StartSystemActivity (this ITracer tracer, string format, params object[] args)
