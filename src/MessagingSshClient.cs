@@ -40,8 +40,9 @@ namespace Xamarin.Messaging.Ssh
 		protected override void Dispose (bool disposing)
 		{
 			try {
-				base.Dispose (disposing);
+				// Stop watching first, so neither a failed nor a finished disposal looks like a lost connection
 				disconnectSubscription.Dispose ();
+				base.Dispose (disposing);
 			} catch (Exception e) {
 				tracer.Warn (e);
 			}

@@ -36,14 +36,16 @@ namespace Xamarin.Messaging.Ssh
 				return settings.TcpPort;
 			}
 
-			var port = random.Next (settings.MinPortRange, settings.MaxPortRange);
-			if (usedPorts.Contains (port)) {
-				return GetAvailablePort (settings);
-			} else {
-				usedPorts.Add (port);
-			}
+			lock (usedPorts) {
+				var port = random.Next (settings.MinPortRange, settings.MaxPortRange);
+				if (usedPorts.Contains (port)) {
+					return GetAvailablePort (settings);
+				} else {
+					usedPorts.Add (port);
+				}
 
-			return port;
+				return port;
+			}
 		}
 
 		public int StartForwardedPort (ForwardedPortType type = ForwardedPortType.Local)

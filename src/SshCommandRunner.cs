@@ -67,7 +67,7 @@ namespace Xamarin.Messaging.Ssh
 
         public Task<SshCommand> ExecuteBashCommandAsync(string commandText, bool logError = true)
         {
-            return ExecuteCommandAsync("/bin/bash -c '" + commandText + "'", logError);
+            return ExecuteCommandAsync("/bin/bash -c '" + commandText.Replace("'", "'\\''") + "'", logError);
         }
 
         public async Task<SshCommand> ExecuteCommandAsync(string commandText, bool logError = true)
@@ -110,6 +110,7 @@ namespace Xamarin.Messaging.Ssh
             var handshakeResult = shell.Expect(handshakeRegex, expectTimeout);
             if (handshakeResult == null)
             {
+                shell.Dispose();
                 throw new SshCommandException(Properties.Resources.SshCommandRunner_SudoHandshake_Error);
             }
 

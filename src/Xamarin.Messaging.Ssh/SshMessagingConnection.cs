@@ -229,13 +229,16 @@ namespace Xamarin.Messaging.Ssh
         {
             CheckDisposed();
 
-            if (sshClient.IsConnected)
+            // Connected without forwarding, it still forwards when asked to
+            if (sshClient.IsConnected && (!forwardTcpPort || localTcpPort != 0))
                 return;
 
             try
             {
+                sshClient.Disconnected -= OnSshClientDisconnected;
                 sshClient.Disconnected += OnSshClientDisconnected;
-                sshClient.Connect();
+                if (!sshClient.IsConnected)
+                    sshClient.Connect();
 
                 if (sshClient.IsConnected && forwardTcpPort)
                 {

@@ -205,6 +205,33 @@ namespace Xamarin.Messaging.Tests
 		}
 
 		[Fact]
+		public async Task ConnectAsync_WithoutSsh_ReachesTheBrokerAtTheAddressGiven ()
+		{
+			using var remote = new Mosquitto ("127.0.0.2");
+			using var broker = await remote.ConnectAsync (BrokerInfo.Instance.ClientId);
+			var handlers = new MessageHandlerManager (broker.Client);
+			await handlers.RegisterHandlerAsync (new PingHandler ());
+			await handlers.RegisterHandlerAsync (new DefaultHandler<GetActiveAgentsMessage, GetActiveAgentsResult> (m => new GetActiveAgentsResult { ActiveAgents = new AgentInfo[0] }));
+			var service = new MessagingService ();
+
+			var result = await service.ConnectAsync ($"127.0.0.2:{remote.Port}", new ConnectionSettings { ConnectSsh = false, StartBroker = false }, CancellationToken.None);
+
+			result.ErrorInfo?.Throw ();
+			Assert.True (result.IsConnected);
+			await service.DisconnectAsync ();
+		}
+
+		[Fact]
+		public async Task AgentMonitor_LeavesTheServiceOnceDisposed ()
+		{
+			var service = new MessagingService ();
+			new AgentMonitor (BuildAgentInfo.Instance, service).Dispose ();
+
+			// Disconnected no longer reaches the disposed monitor.
+			await service.DisconnectAsync ();
+		}
+
+		[Fact]
 		public async Task LocalMode_SaysWhenTheBrokerCantStartOnThisMachine ()
 		{
 			var service = new MessagingService ();

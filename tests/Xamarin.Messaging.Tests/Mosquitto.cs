@@ -18,16 +18,22 @@ namespace Xamarin.Messaging.Tests
 	public sealed class Mosquitto : IDisposable
 	{
 		readonly Process process;
+		readonly string address;
 
-		public Mosquitto ()
+		public Mosquitto () : this ("127.0.0.1")
 		{
+		}
+
+		internal Mosquitto (string address)
+		{
+			this.address = address;
 			Port = FreePort ();
 			var config = Path.Combine (Directory.CreateTempSubdirectory ().FullName, "mosquitto.conf");
-			File.WriteAllText (config, $"listener {Port} 127.0.0.1\nallow_anonymous true\n");
+			File.WriteAllText (config, $"listener {Port} {address}\nallow_anonymous true\n");
 			process = Process.Start (new ProcessStartInfo ("mosquitto", $"-c {config}") { RedirectStandardError = true, RedirectStandardOutput = true });
 			for (var i = 0; i < 100; i++) {
 				try {
-					using (new TcpClient ("127.0.0.1", Port))
+					using (new TcpClient (address, Port))
 						return;
 				} catch (SocketException) {
 					Thread.Sleep (50);
@@ -44,7 +50,7 @@ namespace Xamarin.Messaging.Tests
 			var configuration = new MqttConfiguration ().AsMessagingDefault ();
 			configuration.Port = port ?? Port;
 			configuration.ConnectionTimeoutSecs = 2;
-			var client = await MqttClient.CreateAsync ("127.0.0.1", configuration);
+			var client = await MqttClient.CreateAsync (address, configuration);
 			var topicGenerator = new TopicGenerator ();
 			topicGenerator.AddReplacement ("{client}", clientId);
 			topicGenerator.AddReplacement ("{agent}", clientId);

@@ -31,6 +31,7 @@ namespace Xamarin.Messaging.Tests
 			var events = new List<string> ();
 			service.Connecting += (s, e) => events.Add ("Connecting:" + e.Port);
 			service.Connected += (s, e) => events.Add ("Connected");
+			service.Disconnected += (s, e) => events.Add ("Disconnected:" + e);
 
 			var result = await service.ConnectAsync (host.Address, host.User, host.Password, host.Settings (), CancellationToken.None);
 
@@ -40,7 +41,7 @@ namespace Xamarin.Messaging.Tests
 			Assert.Equal ("/home/" + host.User, await service.Ssh.Commands.GetHomeDirectoryAsync ());
 			await service.DisconnectAsync ();
 			Assert.False (service.IsConnected);
-			Assert.Equal (new[] { "Connecting:" + host.Port, "Connected" }, events);
+			Assert.Equal (new[] { "Connecting:" + host.Port, "Connected", "Disconnected:Closed" }, events);
 		}
 
 		[Fact]
@@ -97,6 +98,14 @@ namespace Xamarin.Messaging.Tests
 			using (var stream = File.OpenRead (source))
 				Assert.True (await service.FileManager.UploadFileAsync (stream, PlatformPath.GetServerBuildPath (home, app, "s1", "dir/sub/c.txt"), checkIntegrity: true, logProgress: false));
 
+			// A source whose reading fails halfway is sent whole: by the transfer's retry (one failure), or when
+			// the retry fails too, by the upload's next attempt (two failures).
+			var content = RandomNumberGenerator.GetBytes (300000);
+			foreach (var failures in new[] { 1, 2 }) {
+				using (var stream = new FailingStream (content, failures))
+					Assert.True (await service.FileManager.UploadFileAsync (stream, app, "s1", $"big{failures}.bin", useCache: false).WaitAsync (TimeSpan.FromSeconds (60)));
+				Assert.Equal (Convert.ToHexString (SHA256.HashData (content)).ToLowerInvariant (), await service.Ssh.GetFileChecksumAsync (app, "s1", $"big{failures}.bin"));
+			}
 			Assert.True (await service.FileManager.FileExistsAsync (app, "s1", "dir/b.txt"));
 			Assert.Contains (Sha256 (source), await service.Ssh.Commands.RunCommandAsync ($"ls {MessagingContext.GetXmaCachePath (home)}"));
 			Assert.Equal (Sha256 (source), await service.Ssh.GetFileChecksumAsync (app, "s1", "dir/a.txt"));
@@ -111,6 +120,66 @@ namespace Xamarin.Messaging.Tests
 			Assert.False (await service.FileManager.FileExistsAsync (app, "s1", "dir/a.txt"));
 			await Assert.ThrowsAsync<FileNotFoundException> (() => service.FileManager.DownloadFileAsync (app, "s1", "dir/a.txt", Path.Combine (local, "gone.txt")));
 			await service.DisconnectAsync ();
+		}
+
+		[Fact]
+		public async Task ScpClient_AWaitingTransferGoesOnWhenTheBusyOnesFail ()
+		{
+			var service = await host.ConnectAsync ();
+			var scp = service.SshMessagingConnection.ScpClient;
+			var file = (await service.Ssh.Commands.GetHomeDirectoryAsync ()) + "/waited.txt";
+			await service.Ssh.Commands.RunCommandAsync ($"echo waited > {file}");
+			var failing = new FailingStream (new byte[0], readFailures: 0);
+
+			// Five transfers, one after the other, take all the clients allowed, so a sixth waits for one.
+			for (var i = 1; i <= 5; i++) {
+				_ = Task.Factory.StartNew (() => scp.DownloadAsync (file, failing), TaskCreationOptions.LongRunning);
+				await Mosquitto.WaitForAsync (() => failing.BlockedWrites == i);
+			}
+			var waited = new MemoryStream ();
+			var download = Task.Factory.StartNew (() => scp.DownloadAsync (file, waited), TaskCreationOptions.LongRunning).Unwrap ();
+			await Task.Delay (1500);
+			// The five fail one after the other, and each fails again on a new client (one connection at a time);
+			// the clients are disposed, none comes back to the queue.
+			for (var i = 1; i <= 5; i++) {
+				failing.FailWrites.Release ();
+				await Mosquitto.WaitForAsync (() => failing.BlockedWrites == 5 + i);
+			}
+			failing.FailWrites.Release (5);
+
+			await download.WaitAsync (TimeSpan.FromSeconds (30));
+			Assert.Equal ("waited\n", System.Text.Encoding.UTF8.GetString (waited.ToArray ()));
+			await service.DisconnectAsync ();
+		}
+
+		/// <summary>
+		/// A stream whose reading fails halfway the first times, and whose each write waits for <see cref="FailWrites"/>, then fails.
+		/// </summary>
+		sealed class FailingStream : MemoryStream
+		{
+			int readFailures, blockedWrites;
+
+			public FailingStream (byte[] content, int readFailures) : base (content) => this.readFailures = readFailures;
+
+			public SemaphoreSlim FailWrites { get; } = new SemaphoreSlim (0);
+
+			public int BlockedWrites => blockedWrites;
+
+			public override int Read (byte[] buffer, int offset, int count)
+			{
+				if (Position >= Length / 2 && readFailures > 0) {
+					readFailures--;
+					throw new IOException ("The read failed.");
+				}
+				return base.Read (buffer, offset, count);
+			}
+
+			public override void Write (byte[] buffer, int offset, int count)
+			{
+				Interlocked.Increment (ref blockedWrites);
+				FailWrites.Wait ();
+				throw new IOException ("The write failed.");
+			}
 		}
 
 		[Fact]
@@ -131,6 +200,15 @@ namespace Xamarin.Messaging.Tests
 			await withKey.DisconnectAsync ();
 			await commands.RemoveAuthorizedKeyAsync (publicKey, service.Ssh.Scp);
 			Assert.False (await commands.HasAuthorizedKeyAsync (publicKey));
+			// The only authorized key is removed too.
+			await commands.RunCommandAsync ("mv ~/.ssh/authorized_keys ~/.ssh/authorized_keys.saved");
+			try {
+				await commands.AddAuthorizedKeyAsync (publicKey, service.Ssh.Scp);
+				await commands.RemoveAuthorizedKeyAsync (publicKey, service.Ssh.Scp);
+				Assert.False (await commands.HasAuthorizedKeyAsync (publicKey));
+			} finally {
+				await commands.RunCommandAsync ("mv ~/.ssh/authorized_keys.saved ~/.ssh/authorized_keys");
+			}
 			await service.DisconnectAsync ();
 		}
 

@@ -23,8 +23,8 @@ namespace Xamarin.Messaging.Ssh
 			cancellationSource = new CancellationTokenSource();
 			this.agentInfo = agentInfo;
 			this.messagingService = messagingService;
-			this.messagingService.Connected += (sender, e) => Reset();
-			this.messagingService.Disconnected += (sender, e) => Cancel();
+			this.messagingService.Connected += OnConnected;
+			this.messagingService.Disconnected += OnDisconnected;
 			this.messagingService.AgentStatusChanged += OnAgentStatusChanged;
 		}
 
@@ -65,10 +65,16 @@ namespace Xamarin.Messaging.Ssh
 
 			if (disposing) {
 				Cancel();
+				messagingService.Connected -= OnConnected;
+				messagingService.Disconnected -= OnDisconnected;
 				messagingService.AgentStatusChanged -= OnAgentStatusChanged;
 				disposed = true;
 			}
 		}
+
+		void OnConnected(object? sender, EventArgs e) => Reset();
+
+		void OnDisconnected(object? sender, ClientDisconnectedReason e) => Cancel();
 
 		void OnAgentStatusChanged(object? sender, AgentStatusData e)
 		{

@@ -62,7 +62,7 @@ namespace Xamarin.Messaging.Analytics
 			timer.Stop ();
 
 			analyticsEvent?.AddData (MessagingAnalytics.GetNamespace (connectionId) + "." + nameof (Succeeded), true);
-			analyticsEvent?.AddData (MessagingAnalytics.GetNamespace (connectionId) + "." + "TimeEllapsedSeconds", timer.Elapsed.Seconds);
+			analyticsEvent?.AddData (MessagingAnalytics.GetNamespace (connectionId) + "." + "TimeEllapsedSeconds", (int)timer.Elapsed.TotalSeconds);
 		}
 
 		internal void End (IEventStream eventStream)

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Runtime.InteropServices;
+using Xamarin.Messaging.Build.Client.Properties;
 
 namespace Xamarin.Messaging.Build
 {
@@ -69,6 +70,9 @@ namespace Xamarin.Messaging.Build
 		{
 			if (destFile.IsLongPath)
 			{
+				if (!overwrite && destFile.Exists())
+					throw new IOException(string.Format(Resources.IFileInfo_CopyError_FileExists, destFile.FullName));
+
 				using (var source = Open(FileMode.Open, FileAccess.Read))
 				using (var target = destFile.Open(FileMode.Create, FileAccess.Write))
 					source.CopyTo(target);

@@ -102,9 +102,9 @@ namespace Xamarin.Messaging.Build
 				handle = Win32.CreateHandle(FullName, access);
 			else if (mode == FileMode.OpenOrCreate)
 			{
-				handle = Win32.OpenHandle(FullName, FileAccess.Write);
+				handle = Win32.OpenHandle(FullName, access);
 				if (handle == null || handle.IsInvalid)
-					handle = Win32.CreateHandle(FullName, FileAccess.Write);
+					handle = Win32.CreateHandle(FullName, access);
 			}
 
 			return Win32.GetStream(handle, access);
@@ -126,8 +126,14 @@ namespace Xamarin.Messaging.Build
 		{
 			byte[] info;
 
+			if (!overwrite && destFile.Exists())
+				throw new IOException(string.Format(Resources.IFileInfo_CopyError_FileExists, destFile.FullName));
+
 			using (FileStream fileStream = Win32.OpenStream(FullName, FileAccess.Read))
 			{
+				if (fileStream == null)
+					throw new FileNotFoundException(string.Format(Resources.IFileInfo_CopyError_FileNotFound, FullName), FullName);
+
 				info = new byte[fileStream.Length];
                 fileStream?.Read(info, 0, info.Length);
 			}

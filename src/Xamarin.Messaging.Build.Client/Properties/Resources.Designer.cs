@@ -478,6 +478,18 @@ namespace Xamarin.Messaging.Build.Client.Properties {
             }
         }
         
+        internal static string IFileInfo_CopyError_FileExists {
+            get {
+                return ResourceManager.GetString("IFileInfo_CopyError_FileExists", resourceCulture);
+            }
+        }
+        
+        internal static string IFileInfo_CopyError_FileNotFound {
+            get {
+                return ResourceManager.GetString("IFileInfo_CopyError_FileNotFound", resourceCulture);
+            }
+        }
+        
         internal static string IFileInfo_CreateError_DirectoryNotFound {
             get {
                 return ResourceManager.GetString("IFileInfo_CreateError_DirectoryNotFound", resourceCulture);

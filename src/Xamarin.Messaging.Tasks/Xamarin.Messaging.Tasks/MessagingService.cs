@@ -492,11 +492,14 @@ namespace Xamarin.Messaging.Ssh
         {
             using (await asyncDisconnectLockObject.LockAsync().ConfigureAwait(false))
             {
+                // Only the messaging client raises Disconnected: without one, say it here.
+                var withoutMessaging = connection?.Client == null;
                 if (connection != null)
                 {
                     await connection.DisconnectAsync().ConfigureAwait(false);
                 }
-                else
+
+                if (withoutMessaging)
                 {
                     NotifyDisconnectedState(ClientDisconnectedReason.Closed);
                 }
@@ -608,10 +611,12 @@ namespace Xamarin.Messaging.Ssh
         Func<int, Task<IMessagingConnection>> GetMessagingConnectionFactory()
         {
             var protocolConfiguration = new MqttConfiguration().AsMessagingDefault(Settings.KeepAliveEnabled);
+            // Without SSH (no SSH port) the broker is reached at the remote endpoint, else through the tunnel
+            var address = Settings.SshPort == 0 ? endpoint.Address : IPAddress.Loopback;
             return async port =>
             {
                 protocolConfiguration.Port = port;
-                var client = await MqttClient.CreateAsync(IPAddress.Loopback.ToString(), protocolConfiguration).ConfigureAwait(false);
+                var client = await MqttClient.CreateAsync(address.ToString(), protocolConfiguration).ConfigureAwait(false);
                 var topicEvaluator = new MqttTopicEvaluator(protocolConfiguration);
                 var messagingConfig = new MessagingConfiguration()
                 {

@@ -33,9 +33,12 @@ namespace Xamarin.Messaging.Ssh
 		public async Task DownloadAsync (string filename, Stream destination)
 		{
 			CheckDisposed ();
+			var position = destination.Position;
 
 			await ExecuteAsync (client => {
 				tracer.Verbose (Resources.MessagingScpClient_Downloading, filename);
+				// A retry writes again over what a failed try wrote.
+				destination.Position = position;
 				client.Download (filename, destination);
 			}).ConfigureAwait (false);
 		}
@@ -63,9 +66,12 @@ namespace Xamarin.Messaging.Ssh
 		public async Task UploadAsync (Stream source, string path)
 		{
 			CheckDisposed ();
+			var position = source.Position;
 
 			await ExecuteAsync (client => {
 				tracer.Verbose (Resources.MessagingScpClient_Uploading, path);
+				// A retry reads again what a failed try read.
+				source.Position = position;
 				client.Upload (source, path);
 			}).ConfigureAwait (false);
 		}
@@ -182,7 +188,9 @@ namespace Xamarin.Messaging.Ssh
 				var timer = new Timer { Interval = 1000, AutoReset = false };
 				timer.Elapsed += async (sender, e) => {
 					await ExecuteThreadSafeAsync (() => {
-						if (availableClients.TryDequeue (out client)) {
+						// A client that failed is disposed, not queued again: its place can be taken.
+						if (availableClients.TryDequeue (out client) || busyClients.Count < maxClientsAllowed) {
+							client = client ?? CreateClient ();
 							busyClients.TryAdd (client.Id, client);
 							timer.Stop ();
 							signal.Release ();

@@ -74,6 +74,9 @@ namespace Xamarin.Messaging.Ssh
 
 				for (var attempts = 1; attempts <= MessagingFileManager.maxRetryAttempts && !uploaded; attempts++)
 				{
+					if (attempts > 1)
+						source.Seek (0, SeekOrigin.Begin);
+
 					uploaded = await this.UploadFileAsync(source, targetPath, uploadProgress, progressRange).ConfigureAwait(false);
 
 					if (uploaded && checkIntegrity)

@@ -142,11 +142,12 @@ namespace Xamarin.Messaging.Ssh
         /// <param name="logError">If set to <c>true</c>, log error.</param>
         public async Task<string> RunBashCommandAsync(string commandText, bool logError = true)
         {
-            var command = await commandRunner.ExecuteBashCommandAsync(commandText, logError).ConfigureAwait(false);
+            using (var command = await commandRunner.ExecuteBashCommandAsync(commandText, logError).ConfigureAwait(false))
+            {
+                command.ThrowIfError();
 
-            command.ThrowIfError();
-
-            return GetCommandResult(command);
+                return GetCommandResult(command);
+            }
         }
 
         /// <summary>
@@ -157,11 +158,12 @@ namespace Xamarin.Messaging.Ssh
         /// <param name="logError">If set to <c>true</c>, log error.</param>
         public async Task<string> RunCommandAsync(string commandText, bool logError = true)
         {
-            var command = await commandRunner.ExecuteCommandAsync(commandText, logError).ConfigureAwait(false);
+            using (var command = await commandRunner.ExecuteCommandAsync(commandText, logError).ConfigureAwait(false))
+            {
+                command.ThrowIfError();
 
-            command.ThrowIfError();
-
-            return GetCommandResult(command);
+                return GetCommandResult(command);
+            }
         }
 
         /// <summary>
@@ -534,7 +536,7 @@ namespace Xamarin.Messaging.Ssh
             var passphraseOption = passPhrase == null ? string.Empty : EscapeForDoubleQuotes(passPhrase.ToUnsecureString());
             var keysGenerationCommand = $"ssh-keygen -b 2048 -t rsa -m PEM -f \"{baseFilename}\" -q -N \"{passphraseOption}\"";
 
-            var command = await this.commandRunner.ExecuteCommandAsync(keysGenerationCommand).ConfigureAwait(false);
+            using var command = await this.commandRunner.ExecuteCommandAsync(keysGenerationCommand).ConfigureAwait(false);
 
             if (!command.Succeeded())
             {
@@ -569,7 +571,7 @@ namespace Xamarin.Messaging.Ssh
 
             var hasAuthorizedKeyCommand = string.Format("grep \"{0}\" \"{1}/authorized_keys\"", EscapeForDoubleQuotes(publicKey), EscapeForDoubleQuotes(sshPath));
 
-            var command = await this.commandRunner.ExecuteCommandAsync(hasAuthorizedKeyCommand).ConfigureAwait(false);
+            using var command = await this.commandRunner.ExecuteCommandAsync(hasAuthorizedKeyCommand).ConfigureAwait(false);
 
             return !string.IsNullOrEmpty(command.Result);
         }
@@ -598,7 +600,7 @@ namespace Xamarin.Messaging.Ssh
 
             var addAuthorizedKeyCommand = string.Format("cat \"{0}\" >> \"{1}/authorized_keys\"", EscapeForDoubleQuotes(tempFile), EscapeForDoubleQuotes(sshPath));
 
-            var command = await this.commandRunner.ExecuteCommandAsync(addAuthorizedKeyCommand).ConfigureAwait(false);
+            using var command = await this.commandRunner.ExecuteCommandAsync(addAuthorizedKeyCommand).ConfigureAwait(false);
 
             if (!command.Succeeded())
             {
@@ -624,14 +626,14 @@ namespace Xamarin.Messaging.Ssh
 
             // Overwrite the authorized_keys removing the public key.
             builder.AppendFormat("if test -f \"{0}/authorized_keys\"; ", EscapeForDoubleQuotes(sshPath));
-            builder.AppendFormat("then if grep -v \"{0}\" \"{1}/authorized_keys\" > ~/.ssh/tmp; ", EscapeForDoubleQuotes(publicKey), EscapeForDoubleQuotes(sshPath));
+            builder.AppendFormat("then if grep -v \"{0}\" \"{1}/authorized_keys\" > ~/.ssh/tmp; [ $? -lt 2 ]; ", EscapeForDoubleQuotes(publicKey), EscapeForDoubleQuotes(sshPath));
             builder.AppendFormat("then cat \"{0}/tmp\" > \"{0}/authorized_keys\" && rm \"{0}/tmp\"; ", EscapeForDoubleQuotes(sshPath));
             builder.AppendFormat("else rm \"{0}/tmp\"; ", EscapeForDoubleQuotes(sshPath));
             builder.Append("fi; fi");
 
             var removeAuthorizedKeyCommand = builder.ToString();
 
-            var command = await this.commandRunner.ExecuteBashCommandAsync(removeAuthorizedKeyCommand).ConfigureAwait(false);
+            using var command = await this.commandRunner.ExecuteBashCommandAsync(removeAuthorizedKeyCommand).ConfigureAwait(false);
 
             if (!command.Succeeded())
             {
@@ -686,7 +688,7 @@ namespace Xamarin.Messaging.Ssh
         public async Task<string> GetMonoVersionAsync()
         {
             var monoDirectory = await this.GetMonoDirectoryAsync().ConfigureAwait(false);
-            var commandText = $"{monoDirectory} --version";
+            var commandText = $"\"{EscapeForDoubleQuotes(monoDirectory)}\" --version";
             var output = await this.RunCommandAsync(commandText).ConfigureAwait(false);
 
             //Extract version number from output
