@@ -22,7 +22,9 @@ namespace Xamarin.Messaging.Tests
 
 		public SshTests (MacHost host) => this.host = host;
 
-		static string Sha256 (string file) => Convert.ToHexString (SHA256.HashData (File.ReadAllBytes (file))).ToLowerInvariant ();
+		static string Sha256 (string file) => Sha256 (File.ReadAllBytes (file));
+
+		static string Sha256 (byte[] content) => Convert.ToHexString (SHA256.HashData (content)).ToLowerInvariant ();
 
 		[Fact]
 		public async Task ConnectAsync_WithAPassword_ConnectsOverSshAndDisconnects ()
@@ -104,7 +106,7 @@ namespace Xamarin.Messaging.Tests
 			foreach (var failures in new[] { 1, 2 }) {
 				using (var stream = new FailingStream (content, failures))
 					Assert.True (await service.FileManager.UploadFileAsync (stream, app, "s1", $"big{failures}.bin", useCache: false).WaitAsync (TimeSpan.FromSeconds (60)));
-				Assert.Equal (Convert.ToHexString (SHA256.HashData (content)).ToLowerInvariant (), await service.Ssh.GetFileChecksumAsync (app, "s1", $"big{failures}.bin"));
+				Assert.Equal (Sha256 (content), await service.Ssh.GetFileChecksumAsync (app, "s1", $"big{failures}.bin"));
 			}
 			Assert.True (await service.FileManager.FileExistsAsync (app, "s1", "dir/b.txt"));
 			Assert.Contains (Sha256 (source), await service.Ssh.Commands.RunCommandAsync ($"ls {MessagingContext.GetXmaCachePath (home)}"));
