@@ -13,6 +13,6 @@ namespace Xamarin.Messaging
 		/// <returns>The quality of service.</returns>
 		/// <param name="priority">Priority.</param>
 		public static MqttQualityOfService AsQualityOfService(this MessagePriority priority) =>
-			(MqttQualityOfService)(byte)priority;			
+			(MqttQualityOfService)priority;
 	}
 }

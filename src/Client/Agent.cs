@@ -22,7 +22,7 @@ namespace Xamarin.Messaging.Client
 		private MessageHandlerManager? messageHandlerManager;
 		private readonly AsyncLock asyncStopLockObject = new AsyncLock();
 		private ClientMonitor? clientMonitor;
-		protected readonly Serialization.IMessagingSerializer serializer = SerializationManager.Default;
+		protected readonly IMessagingSerializer serializer = SerializationManager.Default;
 		protected readonly ITracer tracer;
 		protected readonly ITopicGenerator topicGenerator;
 		protected TaskRunner? agentTaskRunner;
@@ -228,9 +228,9 @@ namespace Xamarin.Messaging.Client
 
 				if (connection != null)
 				{
-					await connection!.DisconnectAsync().ConfigureAwait(false);
+					await connection.DisconnectAsync().ConfigureAwait(false);
 
-					connection!.Disconnected -= OnConnectionDisconnected;
+					connection.Disconnected -= OnConnectionDisconnected;
 					connection = null;
 				}
 
@@ -350,7 +350,7 @@ namespace Xamarin.Messaging.Client
 			configuration.Port = Port;
 
 			IMqttClient client = await MqttClient
-				.CreateAsync(this.HostAddress, configuration, null)
+				.CreateAsync(HostAddress, configuration, null)
 				.ConfigureAwait(false);
 
 			MqttTopicEvaluator topicEvaluator = new MqttTopicEvaluator(configuration);
@@ -359,7 +359,7 @@ namespace Xamarin.Messaging.Client
 
 			connection = new MessagingConnection(client, topicEvaluator, topicGenerator, serializer, credentials, messagingConfiguration);
 			connection.Disconnected += OnConnectionDisconnected;
-			this.Client = await connection.ConnectAsync().ConfigureAwait(false);
+			Client = await connection.ConnectAsync().ConfigureAwait(false);
 		}
 
 		/// <summary>

@@ -56,10 +56,10 @@ namespace Xamarin.Messaging.Client
                     if (!header.IsEmpty())
                     {
                         var headerLength = BitConverter.ToInt32(message.Payload, 0);
-                        var contentTypeLength = BitConverter.ToInt32(message.Payload, 4 + headerLength);
-                        var contentTypeBytes = message.Payload.Bytes(8 + headerLength, contentTypeLength);
+                        var contentLength = BitConverter.ToInt32(message.Payload, 4 + headerLength);
+                        var contentBytes = message.Payload.Bytes(8 + headerLength, contentLength);
 
-                        payload = contentTypeBytes;
+                        payload = contentBytes;
                     }
 
                     content = serializer.Deserialize<T>(payload);
@@ -85,10 +85,10 @@ namespace Xamarin.Messaging.Client
             try
             {
                 var headerLength = BitConverter.ToInt32(message.Payload, 0);
-                var contentTypeLength = BitConverter.ToInt32(message.Payload, 4 + headerLength);
-                var contentTypeBytes = message.Payload.Bytes(8 + headerLength, contentTypeLength);
+                var contentLength = BitConverter.ToInt32(message.Payload, 4 + headerLength);
+                var contentBytes = message.Payload.Bytes(8 + headerLength, contentLength);
 
-                return serializer.Deserialize<Exception>(contentTypeBytes);
+                return serializer.Deserialize<Exception>(contentBytes);
             }
             catch (Exception ex)
             {

@@ -75,20 +75,20 @@ namespace Xamarin.Messaging.Client
                     continue;
                 }
 
-                var types2 = genericType.GetGenericArguments();
+                var genericArguments = genericType.GetGenericArguments();
 
-                var parameterName = types2.Length == 1
+                var parameterName = genericArguments.Length == 1
                                     ? "messageHandler"
                                     : "requestHandler";
 
                 var methodInfo = GetType().GetMethods()
                                           .Where(x => x.Name == nameof(RegisterHandlerAsync) && x.GetParameters().First().Name == parameterName)
                                           .First()
-                                          .MakeGenericMethod(types2);
+                                          .MakeGenericMethod(genericArguments);
 
                 var handler = CreateHandler(type);
 
-                result &= (bool)await ((Task<bool>)methodInfo.Invoke(this, new[] { handler }))
+                result &= await ((Task<bool>)methodInfo.Invoke(this, new[] { handler }))
                                             .ConfigureAwait(continueOnCapturedContext: false);
             }
 
@@ -108,21 +108,19 @@ namespace Xamarin.Messaging.Client
 
             if (genericType == null) return false;
 
-            var types = genericType.GetGenericArguments();
+            var genericArguments = genericType.GetGenericArguments();
 
-            var parameterName = types.Length == 1
+            var parameterName = genericArguments.Length == 1
                                 ? "messageHandler"
                                 : "requestHandler";
 
             var methodInfo = GetType().GetMethods()
                                       .Where(x => x.Name == nameof(RegisterHandlerAsync) && x.GetParameters().First().Name == parameterName)
                                       .First()
-                                      .MakeGenericMethod(types);
+                                      .MakeGenericMethod(genericArguments);
 
-            var result = (bool)await ((Task<bool>)methodInfo.Invoke(this, new object[] { handler }))
+            return await ((Task<bool>)methodInfo.Invoke(this, new object[] { handler }))
                                         .ConfigureAwait(continueOnCapturedContext: false);
-
-            return result;
         }
 
         /// <summary>

@@ -455,7 +455,6 @@ namespace Xamarin.Messaging.Client
                 tracer.Verbose(Resources.MessagingClient_SendingReply, typeof(TRequest).FullName, msg.Topic);
 
                 await innerClient.PublishAsync(msg, priority.AsQualityOfService()).ConfigureAwait(false);
-                correlationId = default;
             }
             catch (Exception ex)
             {

@@ -220,9 +220,7 @@ namespace Xamarin.Messaging.Client
         private MessagePriority GetContractPriority<T>()
             where T : class
         {
-            var messageType = typeof(T);
-            var priority = messageType.GetSubscribePriority();
-            return priority;
+            return typeof(T).GetSubscribePriority();
         }
 
         public async Task SubscribeAsync(string topic, MessagePriority priority)

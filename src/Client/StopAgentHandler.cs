@@ -7,13 +7,13 @@ namespace Xamarin.Messaging.Client
 	/// </summary>
 	public class StopAgentHandler : RequestHandler<StopAgentMessage>
 	{
-		readonly Xamarin.Messaging.Client.Agent agent;
+		readonly Agent agent;
 
 		/// <summary>
 		/// Initializes a new instance of the <see cref="T:Xamarin.Messaging.Client.StopAgentHandler"/> class.
 		/// </summary>
 		/// <param name="agent">Agent.</param>
-		public StopAgentHandler(Xamarin.Messaging.Client.Agent agent) => this.agent = agent;
+		public StopAgentHandler(Agent agent) => this.agent = agent;
 
 		protected override async Task ExecuteAsync(StopAgentMessage message)
 		{

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using Xamarin.Messaging.Diagnostics;
 
 namespace Xamarin.Messaging.Client
 {
@@ -25,7 +26,7 @@ namespace Xamarin.Messaging.Client
 
         private bool ShouldTrace(string message)
         {
-            return !message.StartsWith("!");
+            return !message.StartsWith(UserTraceExtensions.MessagePrefix);
         }
     }
 }

@@ -11,7 +11,6 @@ namespace Xamarin.Messaging.Client.Serialization
 {
 	public class ExceptionSerializer : IMessagingSerializer
 	{
-        private static readonly object lockObject = new object();
         public T Deserialize<T>(byte[] buffer)
 		{
 			Validate(typeof(T));
@@ -53,7 +52,7 @@ namespace Xamarin.Messaging.Client.Serialization
 			if (ex.IsSerializable())
 				return ex;
 
-			if (ex is Exceptions.MessagingRemoteException) {
+			if (ex is MessagingRemoteException) {
 				// The inner exception should always be serializable
 				var innerException = Simplify(ex.InnerException);
 				return new MessagingRemoteException(ex.Message, innerException);
