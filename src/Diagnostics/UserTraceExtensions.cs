@@ -114,14 +114,14 @@ namespace Xamarin.Messaging.Diagnostics
 		///  Writes the diagnostic warning message and a correlated exception which describes the warning.
 		/// </summary>
 		/// <param name="tracer"><see cref="ITracer"/> for classes that handle tracing</param>
-		/// <param name="isUserVisble">if set to <c>true</c> [is user visble].</param>
+		/// <param name="isUserVisible">if set to <c>true</c> [is user visble].</param>
 		/// <param name="exception">Exception associated to result.</param>
 		/// <param name="message">Message to associate with warning.</param>
-		public static void UserWarnConditional (this ITracer tracer, bool isUserVisble, Exception exception,
+		public static void UserWarnConditional (this ITracer tracer, bool isUserVisible, Exception exception,
 			object message)
 		{
 			tracer.Warn (exception, message);
-			if (isUserVisble)
+			if (isUserVisible)
 				tracer.Warn (MessagePrefix + message, Array.Empty<object> ());
 		}
 
