@@ -85,10 +85,10 @@ namespace Xamarin.Messaging
             currentInstanceId;
 
         public static string GetVersion() =>
-            currentVersion ?? "1.3.0.26";
+            currentVersion ?? ThisAssembly.Version;
 
         public static string GetVersionInfo() =>
-            currentVersionInfo ?? "1.3.0.26-main+75c7996";
+            currentVersionInfo ?? ThisAssembly.InformationalVersion;
 
         public static string GetLastWillMessage(string clientId) =>
             string.Format(Resources.MessagingConstants_LastWillMessage, clientId);
