@@ -74,8 +74,8 @@ namespace Xamarin.Messaging.Build
 					if (fs == null)
 						throw new DirectoryNotFoundException(string.Format(Resources.IFileInfo_CreateError_DirectoryNotFound, FullName));
 
-					var info = new UTF8Encoding(true).GetBytes(content ?? string.Empty);                   
-					fs.Write(info, 0, info.Length);
+					var bytes = new UTF8Encoding(true).GetBytes(content ?? string.Empty);                   
+					fs.Write(bytes, 0, bytes.Length);
 				}
 				return true;
 			}
@@ -124,7 +124,7 @@ namespace Xamarin.Messaging.Build
 #endif
         public IFileInfo CopyTo(IFileInfo destFile, bool overwrite)
 		{
-			byte[] info;
+			byte[] bytes;
 
 			if (!overwrite && destFile.Exists())
 				throw new IOException(string.Format(Resources.IFileInfo_CopyError_FileExists, destFile.FullName));
@@ -134,12 +134,12 @@ namespace Xamarin.Messaging.Build
 				if (fileStream == null)
 					throw new FileNotFoundException(string.Format(Resources.IFileInfo_CopyError_FileNotFound, FullName), FullName);
 
-				info = new byte[fileStream.Length];
-                fileStream?.Read(info, 0, info.Length);
+				bytes = new byte[fileStream.Length];
+                fileStream?.Read(bytes, 0, bytes.Length);
 			}
 			
 			using (var fileStream = destFile.Open(FileMode.Create, FileAccess.Write))
-				fileStream?.Write(info, 0, info.Length);
+				fileStream?.Write(bytes, 0, bytes.Length);
 
 			return destFile;
 		}

@@ -90,7 +90,7 @@ namespace Xamarin.Messaging.Ssh
 
 		void Reset()
 		{
-			if (cancellationSource!.Token!.IsCancellationRequested) {
+			if (cancellationSource!.Token.IsCancellationRequested) {
 				lock (lockObject) {
 					if (cancellationSource.Token.IsCancellationRequested) {
 						cancellationSource = new CancellationTokenSource ();

@@ -8,7 +8,7 @@ namespace Xamarin.Messaging.Ssh
 		{
 			ConnectSsh = true;
 			ConnectMqtt = true;
-			SshPort = 22;
+			SshPort = MessagingContext.SSHDefaultPort;
 			MinPortRange = 50000;
 			MaxPortRange = 60000;
 			StartProcessTimeoutSecs = 60;

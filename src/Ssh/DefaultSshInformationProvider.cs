@@ -13,10 +13,8 @@ namespace Xamarin.Messaging.Ssh
 
 		public bool HasSupportedKeys()
 		{
-			if (HasKeys () && File.Exists (GetPasshPhraseFile ())) {
-				var result = this.HasOpenSshKeys ();
-
-				return !result;
+			if (HasKeys () && File.Exists (GetPassPhraseFile ())) {
+				return !this.HasOpenSshKeys ();
 			}
 
 			return false;
@@ -41,7 +39,7 @@ namespace Xamarin.Messaging.Ssh
 		public async Task<SecureString> GetPassPhraseAsync ()
 		{
 			try {
-				var passPhraseFile = GetPasshPhraseFile ();
+				var passPhraseFile = GetPassPhraseFile ();
 
 				if (!File.Exists (passPhraseFile)) {
 					var value = Guid.NewGuid().ToString ();
@@ -86,7 +84,7 @@ namespace Xamarin.Messaging.Ssh
 		/// Gets the pass phrase file.
 		/// </summary>
 		/// <returns>The pass phrase file.</returns>
-		static string GetPasshPhraseFile () => Path.Combine (GetLocalPath (), "passphrase.key");
+		static string GetPassPhraseFile () => Path.Combine (GetLocalPath (), "passphrase.key");
 
 		async Task SavePassPhraseAsync (SecureString passPhrase)
 		{
@@ -96,7 +94,7 @@ namespace Xamarin.Messaging.Ssh
 
 			Directory.CreateDirectory (GetLocalPath ());
 
-			using (var fileStream = File.OpenWrite (GetPasshPhraseFile ()))
+			using (var fileStream = File.OpenWrite (GetPassPhraseFile ()))
 			using (var streamWriter = new StreamWriter (fileStream))
 				await streamWriter
 					.WriteAsync (encrypted)

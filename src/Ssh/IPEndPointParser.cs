@@ -59,7 +59,7 @@ namespace Xamarin.Messaging.Ssh
             return addressPort.Count() != 2 ? address : addressPort.First();
         }
 
-        public static int GetPort(string address, int defaultPortNumber = 22)
+        public static int GetPort(string address, int defaultPortNumber = MessagingContext.SSHDefaultPort)
         {
             if (string.IsNullOrEmpty(address))
                 return defaultPortNumber;

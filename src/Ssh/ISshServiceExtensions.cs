@@ -43,9 +43,7 @@ namespace Xamarin.Messaging.Ssh
                 var serverBuildPath =
                     PlatformPath.GetServerBuildPath (serverHomeDirectory, appName, sessionId, path);
 
-                var results =
-                    await sshCommands.GetDirectoryChecksumAsync (serverBuildPath).ConfigureAwait (false);
-                return results;
+                return await sshCommands.GetDirectoryChecksumAsync (serverBuildPath).ConfigureAwait (false);
             } catch (Exception ex) {
                 tracer.Error (ex, Resources.SshService_DirectoryChecksum_Error, appName);
                 throw;
@@ -61,9 +59,7 @@ namespace Xamarin.Messaging.Ssh
                 var serverBuildPath =
                     PlatformPath.GetServerBuildPath (serverHomeDirectory, appName, sessionId, path);
 
-                var checksum =
-                    await sshCommands.GetFileChecksumAsync (serverBuildPath).ConfigureAwait (false);
-                return checksum;
+                return await sshCommands.GetFileChecksumAsync (serverBuildPath).ConfigureAwait (false);
             } catch (Exception ex) {
                 tracer.Error (ex, Resources.SshService_FileChecksum_Error, appName);
                 throw;

@@ -110,7 +110,7 @@ namespace Xamarin.Messaging.Ssh
 			}
 		}
 
-		protected abstract Task<System.Collections.Generic.IEnumerable<string>> GetDirectoryChecksumAsync (string path);
+		protected abstract Task<IEnumerable<string>> GetDirectoryChecksumAsync (string path);
 
 		async Task<bool> CopyFileAsync (string file, string destinationPath)
 		{
@@ -181,7 +181,7 @@ namespace Xamarin.Messaging.Ssh
 
 		protected IEnumerable<string> GetChecksumEntries(string path)
 		{
-			var entries = new System.Collections.Generic.List<string> ();
+			var entries = new List<string> ();
 			using (var hashAlgorithm = Hash.GetAlgorithm ()) {
 				var fileEntries = Directory.GetFiles (path, "*", SearchOption.AllDirectories)
 					.Where (f => Path.GetExtension (f) != ".config")
@@ -189,7 +189,7 @@ namespace Xamarin.Messaging.Ssh
 
 				foreach (var file in fileEntries) {
 					using (var stream = new FileStream (file, FileMode.Open, FileAccess.Read)) {
-						entries.Add ($"{hashAlgorithm.ComputeHashAsString (stream)}");
+						entries.Add (hashAlgorithm.ComputeHashAsString (stream));
 					}
 				}
 			}

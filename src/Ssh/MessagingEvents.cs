@@ -19,22 +19,22 @@ namespace Xamarin.Messaging.Ssh
 
 		private void CreateHandlers ()
 		{
-			var h1 = new DefaultHandler<AgentStatusMessage> (message => {
+			var agentStatusHandler = new DefaultHandler<AgentStatusMessage> (message => {
 				var info = new AgentInfo (message.Agent, message.Version);
 				var data = new AgentStatusData (info, message.Status, message.Error);
 				AgentStatusChanged?.Invoke (this, data);
 			});
 
-			var h2 = new DefaultHandler<ClientStatusMessage> (message => {
+			var clientStatusHandler = new DefaultHandler<ClientStatusMessage> (message => {
 				var data = new ClientStatusData (message.ClientId, message.Status);
 				ClientStatusChanged?.Invoke (this, data);
 			});
 
-			var h3 = new PingHandler ();
+			var pingHandler = new PingHandler ();
 
-			handlers.Add (h1);
-			handlers.Add (h2);
-			handlers.Add (h3);
+			handlers.Add (agentStatusHandler);
+			handlers.Add (clientStatusHandler);
+			handlers.Add (pingHandler);
 		}
 	}
 }

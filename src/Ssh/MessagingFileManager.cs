@@ -58,11 +58,9 @@ namespace Xamarin.Messaging.Ssh
 
 		public async Task<bool> UploadFileAsync (Stream source, string targetPath, bool checkIntegrity = false, bool useCache = true, IProgress<string> progress = null, int progressRange = 10)
 		{
-			IProgress<string> uploadProgress = progress;
-
 			try {
 				var targetFileDirectory = PlatformPath.GetDirectoryNameForUnix(targetPath);
-				tracer.Verbose (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_PreparingDirectory, targetFileDirectory);
+				tracer.Verbose (Resources.MessagingFileManager_Upload_PreparingDirectory, targetFileDirectory);
 				await this.commands.CreateDirectoryAsync (targetFileDirectory).ConfigureAwait (false);
 				targetPath = PlatformPath.GetPathForUnix(targetPath);
 				var uploaded = false;
@@ -72,12 +70,12 @@ namespace Xamarin.Messaging.Ssh
 					return true;
 				}
 
-				for (var attempts = 1; attempts <= MessagingFileManager.maxRetryAttempts && !uploaded; attempts++)
+				for (var attempts = 1; attempts <= maxRetryAttempts && !uploaded; attempts++)
 				{
 					if (attempts > 1)
 						source.Seek (0, SeekOrigin.Begin);
 
-					uploaded = await this.UploadFileAsync(source, targetPath, uploadProgress, progressRange).ConfigureAwait(false);
+					uploaded = await this.UploadFileAsync(source, targetPath, progress, progressRange).ConfigureAwait(false);
 
 					if (uploaded && checkIntegrity)
 					{
@@ -94,7 +92,7 @@ namespace Xamarin.Messaging.Ssh
 				return uploaded;
 			}
 			catch (Exception ex) {
-				tracer.Error (ex, Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Unhandled_Error);
+				tracer.Error (ex, Resources.MessagingFileManager_Upload_Unhandled_Error);
 				return false;
 			}
 		}
@@ -103,7 +101,7 @@ namespace Xamarin.Messaging.Ssh
 		{
 			var existsRemoteDir = await this.commands.DirectoryExistsAsync (serverPath).ConfigureAwait (false);
 			if (!existsRemoteDir) {
-				var message = string.Format (Xamarin.Messaging.Ssh.Properties.Resources.MessagingService_DownloadDirectory_DirectoryNotFound, serverPath);
+				var message = string.Format (Resources.MessagingService_DownloadDirectory_DirectoryNotFound, serverPath);
 				throw new DirectoryNotFoundException (message);
 			}
 				
@@ -120,8 +118,8 @@ namespace Xamarin.Messaging.Ssh
 				await this.DownloadFileAsync (serverPathFile, filePath).ConfigureAwait (false);
 			}
 
-			var directores = await this.commands.EnumerateDirectoriesAsync (serverPath).ConfigureAwait (false);
-			foreach (var directory in directores) {
+			var directories = await this.commands.EnumerateDirectoriesAsync (serverPath).ConfigureAwait (false);
+			foreach (var directory in directories) {
 				int nameIndex = directory.LastIndexOf ("/");
 				string name = nameIndex == -1 ? directory : directory.Substring (nameIndex + 1);
 				string path = Path.Combine (localPath, name);
@@ -133,7 +131,7 @@ namespace Xamarin.Messaging.Ssh
 		{
 			var existsRemoteFile = await this.commands.FileExistsAsync (serverPath).ConfigureAwait (false);
 			if (!existsRemoteFile) {
-				var message = string.Format (Xamarin.Messaging.Ssh.Properties.Resources.MessagingService_DownloadFile_FileNotFound, serverPath);
+				var message = string.Format (Resources.MessagingService_DownloadFile_FileNotFound, serverPath);
 				throw new FileNotFoundException (message, serverPath);
 			}
 
@@ -163,7 +161,7 @@ namespace Xamarin.Messaging.Ssh
 
 				await this.DownloadFileAsync (remotePath, localPath).ConfigureAwait (false);
 			} catch (Exception ex) {
-				tracer.Error (ex, Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Download_Files_Error, appName);
+				tracer.Error (ex, Resources.MessagingFileManager_Download_Files_Error, appName);
 				throw;
 			}
 		}
@@ -178,7 +176,7 @@ namespace Xamarin.Messaging.Ssh
 					await this.commands.DeleteFileAsync (remotePath).ConfigureAwait (false);
 				}
 			} catch (Exception ex) {
-				tracer.Error (ex, Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Delete_File_Error, appName);
+				tracer.Error (ex, Resources.MessagingFileManager_Delete_File_Error, appName);
 				throw;
 			}
 		}
@@ -190,7 +188,7 @@ namespace Xamarin.Messaging.Ssh
 				var remotePath = PlatformPath.GetServerBuildPath (homeDirectory, appName, sessionId, path);
 				return await this.commands.FileExistsAsync (remotePath).ConfigureAwait (false);
 			} catch (Exception ex) {
-				tracer.Error (ex, Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_ExistsFile_Error, appName);
+				tracer.Error (ex, Resources.MessagingFileManager_ExistsFile_Error, appName);
 				throw;
 			}
 		}
@@ -207,12 +205,12 @@ namespace Xamarin.Messaging.Ssh
 
 		private async Task<bool> CopyFromCacheAsync(string fileHash, string targetPath)
 		{
-			tracer.Verbose (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Cache_From_Copying, targetPath);
+			tracer.Verbose (Resources.MessagingFileManager_Upload_Cache_From_Copying, targetPath);
 			string sourcePath = await GetCacheItemAsync (fileHash).ConfigureAwait (false);
 			bool exists = await this.commands.TryCopyFileAsync (sourcePath, targetPath).ConfigureAwait (false);
 			string message = exists
-				? string.Format (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Cache_From_Success, targetPath)
-				: string.Format (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Cache_From_Error, targetPath);
+				? string.Format (Resources.MessagingFileManager_Upload_Cache_From_Success, targetPath)
+				: string.Format (Resources.MessagingFileManager_Upload_Cache_From_Error, targetPath);
 			tracer.Verbose (message);
 			return exists;
 		}
@@ -231,7 +229,7 @@ namespace Xamarin.Messaging.Ssh
 		private async Task<bool> UploadFileAsync (Stream source, string targetPath, IProgress<string> progress, int progressRange)
 		{
 			try {
-				tracer.Verbose (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Copying, targetPath);
+				tracer.Verbose (Resources.MessagingFileManager_Upload_Copying, targetPath);
 				if (progress == null) {
 					await this.connection.ScpClient.UploadAsync (source, targetPath).ConfigureAwait (false);
 				} else {
@@ -239,22 +237,22 @@ namespace Xamarin.Messaging.Ssh
 						await this.connection.ScpClient.UploadAsync (source, targetPath).ConfigureAwait (false);
 					}
 				}
-				tracer.Verbose (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Success, targetPath);
+				tracer.Verbose (Resources.MessagingFileManager_Upload_Success, targetPath);
 				return true;
 			} catch (Exception ex) {
-				tracer.Verbose (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Error, targetPath);
-				tracer.Error (ex, Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Unhandled_Error);
+				tracer.Verbose (Resources.MessagingFileManager_Upload_Error, targetPath);
+				tracer.Error (ex, Resources.MessagingFileManager_Upload_Unhandled_Error);
 				return false;
 			}
 		}
 
 		private async Task<bool> CheckIntegrityAsync(Stream source, string targetPath, string fileHash)
 		{
-			tracer.Verbose (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_VerifyingChecksum, targetPath);
+			tracer.Verbose (Resources.MessagingFileManager_Upload_VerifyingChecksum, targetPath);
 			var checksum = await this.commands.GetFileChecksumAsync (targetPath).ConfigureAwait (false);
 			var match = string.Equals (checksum, fileHash, StringComparison.OrdinalIgnoreCase);
 			if (!match) {
-				tracer.UserWarn (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Checksum_Error, Path.GetFileName (targetPath));
+				tracer.UserWarn (Resources.MessagingFileManager_Upload_Checksum_Error, Path.GetFileName (targetPath));
 				source.Seek (0, SeekOrigin.Begin);
 				await this.commands.DeleteFileAsync (targetPath).ConfigureAwait (false);
 			}
@@ -264,7 +262,7 @@ namespace Xamarin.Messaging.Ssh
 
 		private async Task<bool> CopyToCacheAsync (string fileHash, string targetPath)
 		{
-			tracer.Verbose (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Cache_To_Copying, targetPath);
+			tracer.Verbose (Resources.MessagingFileManager_Upload_Cache_To_Copying, targetPath);
 			string cachePath = await GetCacheItemAsync (fileHash).ConfigureAwait (false);
 			string directory = PlatformPath.GetDirectoryNameForUnix (cachePath);
 
@@ -272,8 +270,8 @@ namespace Xamarin.Messaging.Ssh
 			bool exists = await this.commands.TryCopyFileAsync (targetPath, cachePath).ConfigureAwait (false);
 
 			string message = exists 
-				? string.Format (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Cache_To_Success, targetPath)
-				: string.Format (Xamarin.Messaging.Ssh.Properties.Resources.MessagingFileManager_Upload_Cache_To_Error, targetPath);
+				? string.Format (Resources.MessagingFileManager_Upload_Cache_To_Success, targetPath)
+				: string.Format (Resources.MessagingFileManager_Upload_Cache_To_Error, targetPath);
 			tracer.Verbose (message);
 			return exists;
 		}

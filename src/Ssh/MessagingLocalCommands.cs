@@ -33,10 +33,10 @@ namespace Xamarin.Messaging.Ssh
             var clientArgs = new List<string>
             {
                 $"-port={port}",
-                $"-sessionId=" + sessionId,
-                $"-culture=" + currentCulture,
-                $"-version=" + version,
-                $"-versionInfo=" + versionInfo,
+                $"-sessionId={sessionId}",
+                $"-culture={currentCulture}",
+                $"-version={version}",
+                $"-versionInfo={versionInfo}",
                 $"-developerMode={developerMode}"
             };
 

@@ -285,7 +285,7 @@ namespace Xamarin.Messaging.Ssh
             var port = IPEndPointParser.GetPort(address, 0);
             if (port == 0)
             {
-                port = settings.SshPort > 0 ? settings.SshPort : 22;
+                port = settings.SshPort > 0 ? settings.SshPort : MessagingContext.SSHDefaultPort;
             }
 
             var endpoint = await IPEndPointParser.GetRemoteEndpointAsync(address, port).ConfigureAwait(false);
@@ -593,17 +593,16 @@ namespace Xamarin.Messaging.Ssh
         async Task<IMessagingConnection> CreateMessagingConnectionAsync()
         {
             var factory = GetMessagingConnectionFactory();
-            var endpoint = await factory(Settings.TcpPort).ConfigureAwait(false);
-            return endpoint;
+            return await factory(Settings.TcpPort).ConfigureAwait(false);
         }
 
         SshMessagingConnection CreateSshConnection(Func<SecureString> passwordProvider, ISshInformationProvider sshInformationProvider)
         {
-            var endpointFactory = GetMessagingConnectionFactory();
+            var connectionFactory = GetMessagingConnectionFactory();
             var host = UseHostName() ? this.host : endpoint.Address.ToString();
             return sshInformationProvider != null
-                ? new SshMessagingConnection(host, Settings.SshPort, User, Settings.TcpPort, sshInformationProvider, endpointFactory)
-                : new SshMessagingConnection(host, Settings.SshPort, User, Settings.TcpPort, passwordProvider, endpointFactory);
+                ? new SshMessagingConnection(host, Settings.SshPort, User, Settings.TcpPort, sshInformationProvider, connectionFactory)
+                : new SshMessagingConnection(host, Settings.SshPort, User, Settings.TcpPort, passwordProvider, connectionFactory);
         }
 
         SshMessagingConnection GetSshConnection() => connection as SshMessagingConnection;
@@ -624,14 +623,12 @@ namespace Xamarin.Messaging.Ssh
                     DefaultWaitingTimeoutSecs = protocolConfiguration.WaitTimeoutSecs
                 };
 
-                var endpoint = new MessagingConnection(client,
-                                                        topicEvaluator,
-                                                        TopicGenerator,
-                                                        Client.Serialization.SerializationManager.Default,
-                                                        new MqttClientCredentials(clientId),
-                                                        messagingConfig);
-
-                return endpoint;
+                return new MessagingConnection(client,
+                                                topicEvaluator,
+                                                TopicGenerator,
+                                                Client.Serialization.SerializationManager.Default,
+                                                new MqttClientCredentials(clientId),
+                                                messagingConfig);
             };
         }
 

@@ -435,14 +435,14 @@ namespace Xamarin.Messaging.Ssh
             string userDirectory = await this.GetHomeDirectoryAsync().ConfigureAwait(false);
             string logsDirectory = await this.GetLogsDirectoryAsync().ConfigureAwait(false);
 
-            var hostkeyGuidParts = Guid.NewGuid().ToString().Split('-');
-            var hostkey = hostkeyGuidParts.First();
+            var sessionIdParts = Guid.NewGuid().ToString().Split('-');
+            var sessionId = sessionIdParts.First();
 
             var appName = GetExecutableUniqueIdentifier(exeFile, options);
             var outputFileName = GetOutputFileName(baseDirectory);
             var errorFileName = GetErrorFileName(logsDirectory, appName);
 
-            var plist = await this.CreatePListAsync(appName, exeFile, port, developerMode, outputFileName, errorFileName, hostkey, options).ConfigureAwait(false);
+            var plist = await this.CreatePListAsync(appName, exeFile, port, developerMode, outputFileName, errorFileName, sessionId, options).ConfigureAwait(false);
 
             var remoteFile = string.Format("{0}/{1}", baseDirectory, "app.plist");
             await this.commandRunner.UploadAsync(plist, remoteFile).ConfigureAwait(false);
@@ -456,12 +456,12 @@ namespace Xamarin.Messaging.Ssh
             {
                 await this.RunCommandAsync(loadCommand).ConfigureAwait(false);
 
-                return new LaunchCtlProcessInformation(hostkey, outputFileName, this);
+                return new LaunchCtlProcessInformation(sessionId, outputFileName, this);
             }
             catch (UserNotLoggedInException)
             {
                 var username = userDirectory.Split("/".ToCharArray()).Last();
-                tracer.Error(Xamarin.Messaging.Ssh.Properties.Strings.SshCommands.CouldNotStartProcessBecauseUserIsNotLoggedIn(username));
+                tracer.Error(Strings.SshCommands.CouldNotStartProcessBecauseUserIsNotLoggedIn(username));
                 throw;
             }
         }
@@ -512,7 +512,7 @@ namespace Xamarin.Messaging.Ssh
             {
                 var username = userDirectory.Split("/".ToCharArray()).Last();
 
-                tracer.Error(Xamarin.Messaging.Ssh.Properties.Strings.SshCommands.CouldNotStartProcessBecauseUserIsNotLoggedIn(username));
+                tracer.Error(Strings.SshCommands.CouldNotStartProcessBecauseUserIsNotLoggedIn(username));
 
                 throw;
             }
@@ -663,11 +663,11 @@ namespace Xamarin.Messaging.Ssh
             {
                 tracer.Error(Resources.SshCommands_MonoNotFound);
 
-                var monoProbingOptions = await this.GetMonoProbingOptionsAsync("mono64").ConfigureAwait(false);
-                var monoAStringProbingOptions = await this.GetMonoProbingOptionsAsync("mono").ConfigureAwait(false);
+                var mono64ProbingOptions = await this.GetMonoProbingOptionsAsync("mono64").ConfigureAwait(false);
+                var monoProbingOptions = await this.GetMonoProbingOptionsAsync("mono").ConfigureAwait(false);
                 var diagnostics = string.Format(
                     Resources.SshCommands_MonoNotFoundDiagnostics,
-                    string.Join(", ", monoProbingOptions.Concat(monoAStringProbingOptions))
+                    string.Join(", ", mono64ProbingOptions.Concat(monoProbingOptions))
                 );
 
                 tracer.Error(diagnostics);
@@ -822,7 +822,7 @@ namespace Xamarin.Messaging.Ssh
 
         private async Task<string> GetFileChecksumCommandTextAsync(string file)
         {
-            var hashTool = await this.GetHashToolAsync().ConfigureAwait(false) as string;
+            var hashTool = await this.GetHashToolAsync().ConfigureAwait(false);
             return $"{hashTool} \"{EscapeForDoubleQuotes(PlatformPath.GetPathForUnix(file))}\" | awk \"{{ print $1 }}\"";
         }
 
@@ -830,7 +830,7 @@ namespace Xamarin.Messaging.Ssh
         {
             if (!directory.EndsWith("/")) directory += "/";
 
-            var hashTool = await this.GetHashToolAsync().ConfigureAwait(false) as string;
+            var hashTool = await this.GetHashToolAsync().ConfigureAwait(false);
             return $"find \"{EscapeForDoubleQuotes(PlatformPath.GetPathForUnix(directory))}\" -type f | while read line ; do {hashTool} \"$line\" | awk \"{{ print $1 }}\" ; done";
         }
 
@@ -897,10 +897,10 @@ namespace Xamarin.Messaging.Ssh
 
         private async Task<Stream> CreatePListAsync(string appName, string exeFile, int port, bool developerMode, string outputFileName, string errorFileName, string sessionId, StartOptions options = null)
         {
-            var userDirectory = await this.GetMonoDirectoryAsync().ConfigureAwait(false);
+            var monoDirectory = await this.GetMonoDirectoryAsync().ConfigureAwait(false);
             var parameters = this.GetParameters(exeFile, port, developerMode, sessionId, options);
 
-            var plist = string.Format(Resources.SshCommands_ConfigurablePList, userDirectory, appName, outputFileName, errorFileName, string.Join(Environment.NewLine, parameters));
+            var plist = string.Format(Resources.SshCommands_ConfigurablePList, monoDirectory, appName, outputFileName, errorFileName, string.Join(Environment.NewLine, parameters));
             var bytes = Encoding.UTF8.GetBytes(plist);
             return new MemoryStream(bytes);
         }
@@ -1002,11 +1002,11 @@ namespace Xamarin.Messaging.Ssh
         private string GetExecutableUniqueIdentifier(string exeFile, StartOptions options)
         {
             var startTimestamp = options.GetFormattedDateTime();
-            var configurationName = options.Id;
+            var processId = options.Id;
             var exeFileName = Path.GetFileNameWithoutExtension(exeFile);
             var randomGuid = Guid.NewGuid().ToString().Substring(0, 3);
 
-            return string.Format("{0}.{1}.{2}.{3}", startTimestamp, configurationName, exeFileName, randomGuid);
+            return string.Format("{0}.{1}.{2}.{3}", startTimestamp, processId, exeFileName, randomGuid);
         }
 
         private string GetCommandResult(SshCommand command)

@@ -182,12 +182,12 @@ namespace Xamarin.Messaging.Ssh
             {
                 try
                 {
-                    var c = sshClient?.IsConnected ?? false;
+                    var connected = sshClient?.IsConnected ?? false;
 
                     if (useInnerConnection)
-                        c = c && InnerConnection?.IsConnected == true;
+                        connected = connected && InnerConnection?.IsConnected == true;
 
-                    return c;
+                    return connected;
                 }
                 // IsConnected got triggered after the instance got disposed somehow
                 catch

@@ -17,7 +17,7 @@ namespace Xamarin.Messaging.Ssh
             Size = args.Size;
             Uploaded = args.Uploaded;
 
-            Progress = ((double)Uploaded / (double)Size) * 100;
+            Progress = ((double)Uploaded / Size) * 100;
         }
 
         /// <summary>

@@ -24,18 +24,17 @@ namespace Xamarin.Messaging.Build.Serialization
 
 			if (typeof (Task).IsAssignableFrom (objectType)) {
 				foreach (JsonProperty property in contract.Properties.ToArray ()) {
-					var property1 = property;
-					PropertyInfo p = objectType.GetProperty (property.PropertyName);
-					bool removeProperty = !p.CanWrite;
+					PropertyInfo propertyInfo = objectType.GetProperty (property.PropertyName);
+					bool removeProperty = !propertyInfo.CanWrite;
 
-					var isOutput = p.GetCustomAttributes (typeof(OutputAttribute), true).Any ();
+					var isOutput = propertyInfo.GetCustomAttributes (typeof(OutputAttribute), true).Any ();
 
 					// if the property is excluded
-					if (excludeProperties.Any (o => o.DeclaringType == property1.DeclaringType && o.Name == property1.PropertyName))
+					if (excludeProperties.Any (o => o.DeclaringType == property.DeclaringType && o.Name == property.PropertyName))
 						removeProperty = true;
 
 					// the property is on a builtin type
-					if (IsBuiltinTaskType (p.DeclaringType))
+					if (IsBuiltinTaskType (propertyInfo.DeclaringType))
 						removeProperty = true;
 
 					// if the property is an input, skip it if we can't serialize input properties

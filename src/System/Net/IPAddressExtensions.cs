@@ -9,10 +9,10 @@ namespace System.Net
 			const byte IPv4Local = 127;
 			const byte IPv4Class10 = 10;
 			const byte IPv4Class172 = 172;
-			const byte IPv412 = 16;
-			const byte IPv431 = 31;
+			const byte IPv4Class172SecondByteMin = 16;
+			const byte IPv4Class172SecondByteMax = 31;
 			const byte IPv4Class192 = 192;
-			const byte IPv4 = 168;
+			const byte IPv4Class192SecondByte = 168;
 
 			var ip = address.ToString ().ToLowerInvariant ();
 
@@ -26,9 +26,9 @@ namespace System.Net
 			case IPv4Class10:
 				return true;
 			case IPv4Class172:
-				return bytes[1] >= IPv412 && bytes[1] <= IPv431;
+				return bytes[1] >= IPv4Class172SecondByteMin && bytes[1] <= IPv4Class172SecondByteMax;
 			case IPv4Class192:
-				return bytes[1] == IPv4;
+				return bytes[1] == IPv4Class192SecondByte;
 			default:
 				return false;
 			}

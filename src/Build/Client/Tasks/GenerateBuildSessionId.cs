@@ -40,7 +40,7 @@ namespace Xamarin.Messaging.Build.Client.Tasks
 
 		public override bool Execute()
 		{
-			MessagingBuildContext.Initialize(MessagingVersion ?? "1.3.0.26");
+			MessagingBuildContext.Initialize(MessagingVersion ?? ThisAssembly.Version);
 			MessagingBuildContext.SetLogger(Log);
 			if (string.IsNullOrEmpty(BuildSessionId))
 			{
