@@ -198,7 +198,8 @@ namespace Xamarin.Messaging.Tests
 		[Fact]
 		public async Task RunAsync_KeepsWhatTheProcessSaidBeforeItWasSubscribedTo ()
 		{
-			var output = new Process ().RunAsync (new ProcessStartInfo ("echo", "started") { RedirectStandardOutput = true });
+			// It says its line at once and exits after the subscription: .NET may raise Exited before the last output.
+			var output = new Process ().RunAsync (new ProcessStartInfo ("sh", "-c \"echo started; sleep 2\"") { RedirectStandardOutput = true });
 			await Task.Delay (1000);
 
 			Assert.Contains ("started", await output.ToList ().Timeout (TimeSpan.FromSeconds (10)));
